@@ -1,0 +1,11 @@
+namespace ToneBurst.Core;
+
+/// <summary>
+/// Selects which operation the program carries out.
+/// </summary>
+public enum OutputMode
+{
+    Generate,
+    Image,
+    Analyze
+}
