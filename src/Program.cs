@@ -17,6 +17,7 @@ public class Program
         // Running with no arguments starts the desktop window instead of the command line.
         if (args.Length == 0)
         {
+#if WINDOWS
             // Launch GUI mode
             try
             {
@@ -29,6 +30,9 @@ public class Program
                 // them; the exit code stays 0.
                 System.Windows.MessageBox.Show(ex.ToString(), "ToneBurst Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+#else
+            PrintUsage();
+#endif
             return 0;
         }
 

@@ -13,6 +13,7 @@ using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using ToneBurst.Core;
 using ToneBurst.Services;
+using CompareOptions = ToneBurst.Services.CompareOptions;
 
 namespace ToneBurst.UI;
 
@@ -922,6 +923,10 @@ public partial class MainWindow : Window
         void GetResults(out IntPtr ppenum);
         void GetSelectedItems(out IntPtr ppsai);
     }
+
+    [ComImport]
+    [Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+    private class FileOpenDialogRCW { }
 
     [ComImport]
     [Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE")]

@@ -1,0 +1,113 @@
+using ToneBurst.Core;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ToneBurst.Tests;
+
+/// <summary>
+/// Runs the program's commands through Program.Main; outputs land in GEN/IMG beside the test assembly.
+/// </summary>
+public class CommandLineTests
+{
+    internal static readonly DirectoryManager Dirs = new(null);
+
+    internal static (int Code, string Output) Run(params string[] args)
+    {
+        var original = Console.Out;
+        var writer = new StringWriter();
+        Console.SetOut(writer);
+        try
+        {
+            return (Program.Main(args), writer.ToString());
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+    }
+
+    internal static string GenPath(string name) => Path.Combine(Dirs.GenDir, name);
+    internal static string ImgPath(string name) => Path.Combine(Dirs.ImgDir, name);
+
+    internal static string GenerateBurst()
+    {
+        Assert.Equal(0, Run("-genburst", "1000").Code);
+        return GenPath("toneburst_1000Hz.wav");
+    }
+
+    internal static string GenerateSweep()
+    {
+        Assert.Equal(0, Run("-gensweep", "-sweepstart", "1000", "-sweepend", "2000", "-sweepoct", "3").Code);
+        return GenPath("toneburst_sweep_1000Hz-2000Hz_1-3oct.wav");
+    }
+
+    [Fact]
+    public void GenBurst_WritesWav96kHz24Bit()
+    {
+        var path = GenerateBurst();
+
+        var samples = WavFile.Read(path, out var info);
+        Assert.Equal(96000, info.SampleRate);
+        Assert.Equal(24, info.BitsPerSample);
+        Assert.Contains(samples, s => s != 0);
+    }
+
+    [Fact]
+    public void GenSweep_WritesSweepWav()
+    {
+        var path = GenerateSweep();
+
+        WavFile.Read(path, out var info);
+        Assert.Equal(96000, info.SampleRate);
+    }
+
+    [Fact]
+    public void AnalyzeBurst_DecodesFrequencyAndWritesSvg()
+    {
+        var wav = GenerateBurst();
+        File.Delete(ImgPath("toneburst_1000Hz.svg"));
+
+        var (code, output) = Run("-analyzeburst", wav);
+
+        Assert.Equal(0, code);
+        Assert.Contains("DTMF Decoded    : 1000 Hz", output);
+        Assert.Contains("<svg", File.ReadAllText(ImgPath("toneburst_1000Hz.svg")));
+    }
+
+    [Fact]
+    public void AnalyzeSweep_WritesSweepSvg()
+    {
+        var wav = GenerateSweep();
+        var svg = ImgPath("toneburst_sweep_1000Hz-2000Hz_1-3oct_sweep.svg");
+        File.Delete(svg);
+
+        var (code, output) = Run("-analyzesweep", wav);
+
+        Assert.Equal(0, code);
+        Assert.Contains("Expected Bursts : 3", output);
+        Assert.True(File.Exists(svg));
+    }
+
+    [Fact]
+    public void Help_PrintsUsage()
+    {
+        var (code, output) = Run("-help");
+
+        Assert.Equal(0, code);
+        Assert.Contains("Usage:", output);
+    }
+
+    [Theory]
+    [InlineData("Unknown command", "-nosuchcommand")]
+    [InlineData("Frequency is required", "-genburst")]
+    [InlineData("Invalid frequency", "-genburst", "48000")]
+    [InlineData("not found", "-analyzeburst", "no_such_recording.wav")]
+    public void BadInput_ExitsOneWithError(string message, params string[] args)
+    {
+        var (code, output) = Run(args);
+
+        Assert.Equal(1, code);
+        Assert.Contains("ERROR: ", output);
+        Assert.Contains(message, output);
+    }
+}
