@@ -74,6 +74,10 @@ public class Program
                 return RunAnalyzeBurst(args, dirs, log);
             case "analyzesweep":
                 return RunAnalyzeSweep(args, dirs, log);
+            case "analyze":
+                return RunAnalyze(args, dirs, log);
+            case "compare":
+                return RunCompare(args, dirs, log);
             case "help":
             case "?":
                 PrintUsage();
@@ -145,15 +149,27 @@ public class Program
         // something.
         if (!opts.OutputWav && !opts.OutputSvg && !opts.OutputPng)
             opts.OutputWav = true;
+        // Either distortion amount turns on the default distortion modes.
+        if (opts.Distortion > 0 || opts.DistortionMod > 0)
+        {
+            opts.UseDistortion = true;
+            opts.Modes = BurstDSP.CreateDefaultModes();
+        }
 
         var gen = new BurstGenerator(dirs, log);
-        gen.Generate(opts);
+        var result = gen.Generate(opts);
 
-        // SVG and PNG requests are accepted here but only reported, since the burst generator is
-        // not asked to draw graphs.
-        if (opts.OutputSvg || opts.OutputPng)
+        // SVG and PNG graphs come from analyzing the WAV just written, as the window does.
+        if ((opts.OutputSvg || opts.OutputPng) && !string.IsNullOrEmpty(result.WavPath))
         {
-            log.Info("SVG/PNG generation requires analysis mode (coming in next build).");
+            var analyzer = new BurstAnalyzer(dirs, log);
+            analyzer.Analyze(new BurstAnalyzeOptions
+            {
+                InputPath = result.WavPath,
+                OutputSvg = opts.OutputSvg,
+                OutputPng = opts.OutputPng,
+                HeadroomDb = opts.HeadroomDb,
+            });
         }
 
         return 0;
@@ -195,6 +211,11 @@ public class Program
                     if (i + 1 < args.Length) { double.TryParse(args[++i], out var noise); opts.NoiseDb = noise; }
                     break;
             }
+        }
+        if (opts.Distortion > 0 || opts.DistortionMod > 0)
+        {
+            opts.UseDistortion = true;
+            opts.Modes = BurstDSP.CreateDefaultModes();
         }
         var gen = new SweepGenerator(dirs, log);
         gen.Generate(opts);
@@ -318,6 +339,93 @@ public class Program
     }
 
     /// <summary>
+    /// Expects the input WAV path as the second argument; the burst or sweep analysis is chosen
+    /// from the recording itself, and takes the options of both.
+    /// </summary>
+    private static int RunAnalyze(string[] args, DirectoryManager dirs, ILogger log)
+    {
+        if (args.Length < 2)
+        {
+            log.Error("Input WAV file is required. Usage: ToneBurst -analyze file.wav");
+            return 1;
+        }
+        var opts = new AutoAnalyzeOptions { InputPath = args[1] };
+        for (int i = 2; i < args.Length; i++)
+        {
+            var arg = args[i].TrimStart('-').ToLowerInvariant();
+            switch (arg)
+            {
+                case "svg": opts.OutputSvg = true; break;
+                case "png": opts.OutputPng = true; break;
+                case "noburstoverlay": opts.NoBurstOverlay = true; break;
+                case "noisefloor": opts.NoiseFloor = true; break;
+                case "setnoisefloor": opts.SetNoiseFloor = true; break;
+                case "etcmarkers": opts.EtcMarkers = true; break;
+                case "svgsweep": opts.SvgSweep = true; break;
+                case "svgmini": opts.SvgMini = true; break;
+                case "svgdiscrete": opts.SvgDiscrete = true; break;
+                case "pngsweep": opts.PngSweep = true; break;
+                case "pngmini": opts.PngMini = true; break;
+                case "pngdiscrete": opts.PngDiscrete = true; break;
+                case "threshold":
+                    if (i + 1 < args.Length && double.TryParse(args[++i], out var thr)) opts.ThresholdDb = thr;
+                    break;
+                case "headroom":
+                    if (i + 1 < args.Length && double.TryParse(args[++i], out var hr)) opts.HeadroomDb = hr;
+                    break;
+                case "window":
+                    if (i + 1 < args.Length && int.TryParse(args[++i], out var win) && win >= 4) opts.WindowPeriods = win;
+                    break;
+                case "sweepymin":
+                    if (i + 1 < args.Length && double.TryParse(args[++i], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var yMin)) opts.SweepYMin = yMin;
+                    break;
+                case "sweepymax":
+                    if (i + 1 < args.Length && double.TryParse(args[++i], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var yMax)) opts.SweepYMax = yMax;
+                    break;
+            }
+        }
+
+        var analyzer = new AutoAnalyzer(dirs, log);
+        analyzer.Analyze(opts);
+        return 0;
+    }
+
+    /// <summary>
+    /// Expects the two WAV paths as the second and third arguments; both must be bursts or both
+    /// sweeps.
+    /// </summary>
+    private static int RunCompare(string[] args, DirectoryManager dirs, ILogger log)
+    {
+        if (args.Length < 3)
+        {
+            log.Error("Two WAV files are required. Usage: ToneBurst -compare fileA.wav fileB.wav");
+            return 1;
+        }
+        var opts = new CompareOptions { FileA = args[1], FileB = args[2] };
+        for (int i = 3; i < args.Length; i++)
+        {
+            var arg = args[i].TrimStart('-').ToLowerInvariant();
+            switch (arg)
+            {
+                case "labela": if (i + 1 < args.Length) opts.LabelA = args[++i]; break;
+                case "labelb": if (i + 1 < args.Length) opts.LabelB = args[++i]; break;
+                case "svgoverlay": opts.SvgOverlay = true; break;
+                case "csv": opts.CsvExport = true; break;
+                case "threshold":
+                    if (i + 1 < args.Length && double.TryParse(args[++i], out var thr)) opts.ThresholdDb = thr;
+                    break;
+                case "window":
+                    if (i + 1 < args.Length && int.TryParse(args[++i], out var win) && win >= 4) opts.WindowPeriods = win;
+                    break;
+            }
+        }
+
+        var cmp = new CompareService(dirs, log);
+        cmp.Compare(opts);
+        return 0;
+    }
+
+    /// <summary>
     /// Lists only the main options; some accepted ones such as -window, -sweepinterval and the
     /// sweep Y limits are not shown here.
     /// </summary>
@@ -333,6 +441,8 @@ public class Program
         Console.WriteLine("  ToneBurst -gensweep -sweepstart <f> -sweepend <f> -sweepoct <n>");
         Console.WriteLine("  ToneBurst -analyzeburst <file.wav> [-svg] [-png]");
         Console.WriteLine("  ToneBurst -analyzesweep <file.wav> [-svgsweep] [-pngsweep]");
+        Console.WriteLine("  ToneBurst -analyze <file.wav>                  Auto-detect burst or sweep");
+        Console.WriteLine("  ToneBurst -compare <fileA> <fileB> [-labela <a>] [-labelb <b>] [-csv]");
         Console.WriteLine();
         Console.WriteLine("Options:");
         Console.WriteLine("  -headroom <dB>       Peak headroom (default: 3)");

@@ -37,10 +37,11 @@ public class AutoAnalyzer
 
     public string Analyze(AutoAnalyzeOptions opts)
     {
-        if (!File.Exists(opts.InputPath))
-            throw new FileNotFoundException("WAV file not found.", opts.InputPath);
+        var inputPath = _dirs.ResolveInputPath(opts.InputPath);
+        if (!File.Exists(inputPath))
+            throw new FileNotFoundException("WAV file not found.", inputPath);
 
-        var samples = WavFile.Read(opts.InputPath, out var info);
+        var samples = WavFile.Read(inputPath, out var info);
         var sr = info.SampleRate;
         var wavType = DetectType(samples, sr);
 

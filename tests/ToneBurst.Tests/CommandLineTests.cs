@@ -89,6 +89,99 @@ public class CommandLineTests
     }
 
     [Fact]
+    public void GenBurst_Distortion_WritesDistortedBurst()
+    {
+        var clean = WavFile.Read(GenerateBurst(), out _);
+
+        Assert.Equal(0, Run("-genburst", "1000", "-distortion", "10").Code);
+
+        var distorted = WavFile.Read(GenPath("toneburst_1000Hz_distortion.wav"), out _);
+        Assert.NotEqual(clean, distorted);
+    }
+
+    [Fact]
+    public void GenBurst_Svg_WritesWavAndGraph()
+    {
+        File.Delete(ImgPath("toneburst_1000Hz.svg"));
+
+        var (code, output) = Run("-genburst", "1000", "-wav", "-svg");
+
+        Assert.Equal(0, code);
+        Assert.True(File.Exists(GenPath("toneburst_1000Hz.wav")));
+        Assert.True(File.Exists(ImgPath("toneburst_1000Hz.svg")));
+        Assert.Contains("DTMF Decoded    : 1000 Hz", output);
+    }
+
+    [Fact]
+    public void Analyze_Burst_RunsBurstAnalysis()
+    {
+        var wav = GenerateBurst();
+        File.Delete(ImgPath("toneburst_1000Hz.svg"));
+
+        var (code, output) = Run("-analyze", wav);
+
+        Assert.Equal(0, code);
+        Assert.Contains("WAV type = BURST", output);
+        Assert.True(File.Exists(ImgPath("toneburst_1000Hz.svg")));
+    }
+
+    [Fact]
+    public void Analyze_BareNameInDut_RunsSweepAnalysis()
+    {
+        File.Copy(GenerateSweep(), Path.Combine(Dirs.DutDir, "dut_sweep.wav"), true);
+        File.Delete(ImgPath("dut_sweep_sweep.svg"));
+
+        var (code, output) = Run("-analyze", "dut_sweep.wav");
+
+        Assert.Equal(0, code);
+        Assert.Contains("WAV type = SWEEP", output);
+        Assert.True(File.Exists(ImgPath("dut_sweep_sweep.svg")));
+    }
+
+    [Fact]
+    public void Compare_Bursts_WritesOverlaySvg()
+    {
+        var wav = GenerateBurst();
+        Assert.Equal(0, Run("-genburst", "1000", "-distortion", "10").Code);
+        var svg = ImgPath("compare_toneburst_1000Hz_vs_toneburst_1000Hz_distortion.svg");
+        File.Delete(svg);
+
+        var (code, _) = Run("-compare", wav, GenPath("toneburst_1000Hz_distortion.wav"), "-labela", "clean");
+
+        Assert.Equal(0, code);
+        Assert.Contains("clean", File.ReadAllText(svg));
+    }
+
+    [Fact]
+    public void Compare_SweepsWithCsv_WritesOneRowPerFrequency()
+    {
+        var wav = GenerateSweep();
+        Assert.Equal(0, Run("-gensweep", "-sweepstart", "1000", "-sweepend", "2000", "-sweepoct", "3", "-distortion", "10").Code);
+        var csv = ImgPath("compare_toneburst_sweep_1000Hz-2000Hz_1-3oct_vs_toneburst_sweep_1000Hz-2000Hz_1-3oct_distortion.csv");
+        File.Delete(csv);
+
+        var (code, _) = Run("-compare", wav, GenPath("toneburst_sweep_1000Hz-2000Hz_1-3oct_distortion.wav"), "-csv");
+
+        Assert.Equal(0, code);
+        var rows = File.ReadAllLines(csv).Where(l => char.IsDigit(l.FirstOrDefault())).ToArray();
+        Assert.Equal(new[] { "1000.00", "1260.00", "1587.00" }, rows.Select(r => r.Split(',')[0]));
+    }
+
+    [Fact]
+    public void Compare_BurstWithSweep_LogsErrorAndWritesNothing()
+    {
+        var burst = GenerateBurst();
+        var sweep = GenerateSweep();
+        var svg = ImgPath("compare_toneburst_1000Hz_vs_toneburst_sweep_1000Hz-2000Hz_1-3oct.svg");
+        File.Delete(svg);
+
+        var (_, output) = Run("-compare", burst, sweep);
+
+        Assert.Contains("ERROR: Cannot compare a burst file with a sweep file", output);
+        Assert.False(File.Exists(svg));
+    }
+
+    [Fact]
     public void Help_PrintsUsage()
     {
         var (code, output) = Run("-help");
@@ -102,6 +195,8 @@ public class CommandLineTests
     [InlineData("Frequency is required", "-genburst")]
     [InlineData("Invalid frequency", "-genburst", "48000")]
     [InlineData("not found", "-analyzeburst", "no_such_recording.wav")]
+    [InlineData("WAV file not found", "-analyze", "no_such_recording.wav")]
+    [InlineData("Two WAV files are required", "-compare", "a.wav")]
     public void BadInput_ExitsOneWithError(string message, params string[] args)
     {
         var (code, output) = Run(args);
