@@ -381,12 +381,15 @@ public class BurstAnalyzer
 
             if (opts.OutputPng)
             {
-                // The image path needs the SVG on disk, so a temporary SVG is written and removed
-                // if SVG output was not asked for.
+                // The PNG is rendered from the SVG on disk, so a temporary SVG is written and
+                // removed if SVG output was not asked for.
                 if (!opts.OutputSvg) File.WriteAllText(svgPath, svgContent);
                 var pngPath = Path.ChangeExtension(svgPath, ".png");
                 result.PngPath = pngPath;
-                _log.Info($"PNG conversion requires System.Drawing (coming in next increment)");
+                SvgRenderer.SavePng(svgPath, pngPath);
+                _log.Info("ETC PNG Generated");
+                _log.Info("=================");
+                _log.Info($"  File            : {pngPath}");
                 if (!opts.OutputSvg) File.Delete(svgPath);
             }
             _log.Info("");

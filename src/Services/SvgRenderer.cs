@@ -865,4 +865,14 @@ public class SvgRenderer
         }
         sb.AppendLine($"<polyline points='{string.Join(" ", pts)}' fill='none' stroke='{color}' stroke-width='{strokeWidth.ToString("F1", Inv)}'/>");
     }
+
+    /// <summary>
+    /// Converts an SVG file on disk into a PNG file of the same pixel size.
+    /// </summary>
+    public static void SavePng(string svgPath, string pngPath)
+    {
+        using var svg = new Svg.Skia.SKSvg();
+        svg.Load(svgPath);
+        svg.Save(pngPath, SkiaSharp.SKColors.Transparent);
+    }
 }

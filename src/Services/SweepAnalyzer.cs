@@ -723,6 +723,7 @@ public class SweepAnalyzer
             string svg = RenderSweepSvg(results, sr, opts);
             File.WriteAllText(svgPath, svg);
             if (opts.SvgSweep) _log.Info($"Sweep SVG Generated: {svgPath}");
+            if (opts.PngSweep) { SvgRenderer.SavePng(svgPath, Path.ChangeExtension(svgPath, ".png")); _log.Info($"Sweep PNG Generated: {Path.ChangeExtension(svgPath, ".png")}"); }
         }
 
         if (opts.SvgMini || opts.PngMini)
@@ -739,6 +740,7 @@ public class SweepAnalyzer
                 string svg = RenderMiniSvg(results, sr, outputBase, thresholdDB, opts, start, cnt);
                 File.WriteAllText(svgPath, svg);
                 if (opts.SvgMini) _log.Info($"Mini SVG Generated: {svgPath}");
+                if (opts.PngMini) { SvgRenderer.SavePng(svgPath, Path.ChangeExtension(svgPath, ".png")); _log.Info($"Mini PNG Generated: {Path.ChangeExtension(svgPath, ".png")}"); }
             }
         }
 
@@ -752,9 +754,11 @@ public class SweepAnalyzer
                 string svg = renderer.RenderEtc(r.DutSamples, sr, r.Frequency, r.RefSamples,
                     thresholdDB, false, -96, false, opts.EtcMarkers, _log);
                 File.WriteAllText(svgPath, svg);
+                if (opts.PngDiscrete) SvgRenderer.SavePng(svgPath, Path.ChangeExtension(svgPath, ".png"));
                 generated++;
             }
             if (opts.SvgDiscrete) _log.Info($"Discrete SVGs Generated: {generated} files");
+            if (opts.PngDiscrete) _log.Info($"Discrete PNGs Generated: {generated} files");
         }
 
         _log.Info("");

@@ -88,6 +88,37 @@ public class CommandLineTests
         Assert.True(File.Exists(svg));
     }
 
+    internal static void AssertPng(string path) =>
+        Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, File.ReadAllBytes(path).Take(8));
+
+    [Fact]
+    public void AnalyzeBurst_Png_WritesPngWithoutSvg()
+    {
+        var wav = GenerateBurst();
+        File.Delete(ImgPath("toneburst_1000Hz.svg"));
+        File.Delete(ImgPath("toneburst_1000Hz.png"));
+
+        Assert.Equal(0, Run("-analyzeburst", wav, "-png").Code);
+
+        AssertPng(ImgPath("toneburst_1000Hz.png"));
+        Assert.False(File.Exists(ImgPath("toneburst_1000Hz.svg")));
+    }
+
+    [Fact]
+    public void AnalyzeSweep_PngSweepAndMini_WritesPngs()
+    {
+        var wav = GenerateSweep();
+        var sweepPng = ImgPath("toneburst_sweep_1000Hz-2000Hz_1-3oct_sweep.png");
+        var miniPng = ImgPath("toneburst_sweep_1000Hz-2000Hz_1-3oct_mini1.png");
+        File.Delete(sweepPng);
+        File.Delete(miniPng);
+
+        Assert.Equal(0, Run("-analyzesweep", wav, "-pngsweep", "-pngmini").Code);
+
+        AssertPng(sweepPng);
+        AssertPng(miniPng);
+    }
+
     [Fact]
     public void GenBurst_Distortion_WritesDistortedBurst()
     {
