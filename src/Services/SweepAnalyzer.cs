@@ -723,7 +723,12 @@ public class SweepAnalyzer
             string svg = RenderSweepSvg(results, sr, opts);
             File.WriteAllText(svgPath, svg);
             if (opts.SvgSweep) _log.Info($"Sweep SVG Generated: {svgPath}");
-            if (opts.PngSweep) { SvgRenderer.SavePng(svgPath, Path.ChangeExtension(svgPath, ".png")); _log.Info($"Sweep PNG Generated: {Path.ChangeExtension(svgPath, ".png")}"); }
+            if (opts.PngSweep)
+            {
+                string pngPath = Path.ChangeExtension(svgPath, ".png");
+                SvgRenderer.SavePng(svgPath, pngPath);
+                _log.Info($"Sweep PNG Generated: {pngPath}");
+            }
         }
 
         if (opts.SvgMini || opts.PngMini)
@@ -740,7 +745,12 @@ public class SweepAnalyzer
                 string svg = RenderMiniSvg(results, sr, outputBase, thresholdDB, opts, start, cnt);
                 File.WriteAllText(svgPath, svg);
                 if (opts.SvgMini) _log.Info($"Mini SVG Generated: {svgPath}");
-                if (opts.PngMini) { SvgRenderer.SavePng(svgPath, Path.ChangeExtension(svgPath, ".png")); _log.Info($"Mini PNG Generated: {Path.ChangeExtension(svgPath, ".png")}"); }
+                if (opts.PngMini)
+                {
+                    string pngPath = Path.ChangeExtension(svgPath, ".png");
+                    SvgRenderer.SavePng(svgPath, pngPath);
+                    _log.Info($"Mini PNG Generated: {pngPath}");
+                }
             }
         }
 
