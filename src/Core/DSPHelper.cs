@@ -273,7 +273,7 @@ public static class DSPHelper
         if (Math.Abs(denom) < 1e-12)
             return peakIdx;
 
-        double offset = (y0 - y2) / denom;
+        double offset = (y2 - y0) / denom;
         offset = Math.Clamp(offset, -0.5, 0.5);
         return peakIdx + offset;
     }

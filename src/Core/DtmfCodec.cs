@@ -125,7 +125,7 @@ public static class DtmfCodec
             // recording returns fewer digits.
             if (tokenStart + samplesPerTone > samples.Length) break;
 
-            int bestLoIdx = 0, bestHiIdx = 0;
+            int bestLoIdx = -1, bestHiIdx = -1;
             double bestLoMag = 0.0, bestHiMag = 0.0;
 
             for (int i = 0; i < band.LowGroup.Length; i++)
@@ -145,7 +145,7 @@ public static class DtmfCodec
             {
                 // Every low/high index pair in DigitMap is unique, so at most one digit matches.
                 // Pairs not used by any digit, including the result for silence, which stays at
-                // 0/0, append nothing.
+                // -1/-1, append nothing.
                 if (band.DigitToFreqs[d][0] == bestLoIdx && band.DigitToFreqs[d][1] == bestHiIdx)
                 {
                     sb.Append(d);
@@ -159,9 +159,9 @@ public static class DtmfCodec
 
     private static double Goertzel(int[] samples, int start, int length, double freq, int sampleRate)
     {
-        // The 0.5 offset makes the bin index fractional; it is used together with the non-integer
-        // w below.
-        double k = 0.5 + length * freq / sampleRate;
+        // The bin index is fractional (k = N*freq/fs, not rounded); it is used together with the
+        // non-integer w below.
+        double k = length * freq / sampleRate;
         double w = (2.0 * Math.PI * k) / length;
         double cosw = 2.0 * Math.Cos(w);
 

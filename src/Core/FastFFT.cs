@@ -125,7 +125,7 @@ public static class FastFFT
         {
             // The parabolic vertex is clamped to ±0.5 bin so the refinement cannot move into a
             // neighbouring bin.
-            interpOffset = 0.5 * (y1 - y3) / denom;
+            interpOffset = 0.5 * (y3 - y1) / denom;
             if (interpOffset < -0.5)
                 interpOffset = -0.5;
             else if (interpOffset > 0.5)

@@ -60,7 +60,8 @@ public static class WavFile
                     int pos = i * bytesPerSample;
                     if (info.BitsPerSample == 16)
                     {
-                        samples[i] = BitConverter.ToInt16(data, pos);
+                        // Scaled to the 24-bit range that the analyzers' fixed levels assume.
+                        samples[i] = BitConverter.ToInt16(data, pos) << 8;
                     }
                     else if (info.BitsPerSample == 24)
                     {
@@ -80,7 +81,8 @@ public static class WavFile
             }
             else
             {
-                reader.ReadBytes(ClampToRemaining(fs, chunkSize));
+                // An odd-sized chunk is followed by a pad byte.
+                reader.ReadBytes(ClampToRemaining(fs, chunkSize) + (int)(chunkSize & 1));
             }
         }
 

@@ -345,11 +345,11 @@ public class CompareService
 
         var yTotal = maxRatio - minRatio;
 
-        // The x axis is logarithmic. A sweep whose bursts all share one frequency gives logRange =
-        // 0, and then every x position divides by zero.
+        // The x axis is logarithmic. Bursts that all share one frequency get one decade around it.
         double logMin = Math.Log10(minFreq);
         double logMax = Math.Log10(maxFreq);
         double logRange = logMax - logMin;
+        if (logRange == 0) { logMin -= 0.5; logRange = 1; }
 
         var sb = new StringBuilder(16384);
         sb.AppendLine("<?xml version='1.0' encoding='UTF-8'?>");

@@ -528,10 +528,10 @@ public class SweepAnalyzer
 
             // The analysed span starts with a 500-sample lead-in plus a window of WindowPeriods
             // cycles. It is at least the lead-in plus the reference tone, and never longer than
-            // the burst.
+            // the burst, which wins when the two conflict.
             int cosineDilationInSamples = Math.Clamp(
                 500 + (int)Math.Round((double)sr * opts.WindowPeriods / freq),
-                500 + sineSamples, burstLen);
+                Math.Min(500 + sineSamples, burstLen), burstLen);
 
             int burstStart = 0;
             int burstEnd = maxRmsIdx - burstStart;
@@ -969,9 +969,10 @@ public class SweepAnalyzer
         }
         rRange = rMax - rMin;
 
-        // A single burst makes fMin equal fMax, so the log range is 0.
+        // A single burst makes fMin equal fMax; the axis then spans one decade around it.
         double fLogMin = Math.Log10(fMin), fLogMax = Math.Log10(fMax);
         double fLogRange = fLogMax - fLogMin;
+        if (fLogRange == 0) { fLogMin -= 0.5; fLogRange = 1; }
 
         var sb = new StringBuilder(16384);
         sb.AppendLine("<?xml version='1.0' encoding='UTF-8'?>");
@@ -1090,7 +1091,7 @@ public class SweepAnalyzer
         sb.AppendLine($"<?xml version='1.0' encoding='UTF-8'?>");
         sb.AppendLine($"<svg xmlns='http://www.w3.org/2000/svg' width='{totalWidth}' height='{totalHeight}' viewBox='0 0 {totalWidth} {totalHeight}'>");
         sb.AppendLine($"<rect width='100%' height='100%' fill='#1e1e1e'/>");
-        sb.AppendLine($"<text x='{totalWidth / 2}' y='25' font-family='Consolas,Monaco,monospace' font-size='16' fill='#ffffff' text-anchor='middle'>Tone Burst ETC - {outputBase}</text>");
+        sb.AppendLine($"<text x='{totalWidth / 2}' y='25' font-family='Consolas,Monaco,monospace' font-size='16' fill='#ffffff' text-anchor='middle'>Tone Burst ETC - {System.Security.SecurityElement.Escape(outputBase)}</text>");
 
         int legendY = 45;
         sb.AppendLine($"<rect x='{totalWidth / 2 - 200}' y='{legendY - 8}' width='10' height='10' fill='#D02090'/>");
@@ -1164,7 +1165,7 @@ public class SweepAnalyzer
             {
                 double xPos = gx + (t / windowMs) * labelW;
                 sb.AppendLine($"<line x1='{xPos.ToString("F1", inv)}' y1='{gy + labelH}' x2='{xPos.ToString("F1", inv)}' y2='{gy + labelH + 3}' stroke='#888888' stroke-width='1'/>");
-                string tStr = msStep >= 1.0 && t == Math.Floor(t) ? $"{(int)t}" : t.ToString("G4", inv).TrimEnd('0').TrimEnd('.');
+                string tStr = msStep >= 1.0 && t == Math.Floor(t) ? $"{(int)t}" : t.ToString("G4", inv);
                 sb.AppendLine($"<text x='{xPos.ToString("F1", inv)}' y='{gy + labelH + 12}' font-family='Consolas,Monaco,monospace' font-size='7' fill='#888888' text-anchor='middle'>{tStr}</text>");
             }
 

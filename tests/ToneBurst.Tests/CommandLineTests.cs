@@ -88,6 +88,43 @@ public class CommandLineTests
         Assert.True(File.Exists(svg));
     }
 
+    [Fact]
+    public void AnalyzeBurst_OddSizedChunkBeforeData_DecodesFrequency()
+    {
+        var bytes = File.ReadAllBytes(GenerateBurst());
+        var list = "LIST"u8.ToArray().Concat(BitConverter.GetBytes(3)).Concat("abc\0"u8.ToArray());
+        var wav = GenPath("burst_with_list.wav");
+        File.WriteAllBytes(wav, bytes[..36].Concat(list).Concat(bytes[36..]).ToArray());
+
+        var (code, output) = Run("-analyzeburst", wav);
+
+        Assert.Equal(0, code);
+        Assert.Contains("DTMF Decoded    : 1000 Hz", output);
+    }
+
+    [Fact]
+    public void AnalyzeBurst_WithoutHeader_FftFindsFrequencyBetweenBins()
+    {
+        var wav = GenPath("sine_1000.2Hz.wav");
+        WavFile.Write(wav, Enumerable.Range(0, 4 * 96000)
+            .Select(i => i < 96000 || i >= 3 * 96000 ? 0 : (int)(4000000 * Math.Sin(2 * Math.PI * 1000.2 * i / 96000))).ToArray());
+
+        var (code, output) = Run("-analyzeburst", wav);
+
+        Assert.Equal(0, code);
+        var line = output.Split('\n').First(l => l.Contains("Test Frequency"));
+        Assert.InRange(double.Parse(line.Split(':')[1].Replace("Hz", ""), System.Globalization.CultureInfo.InvariantCulture), 1000.15, 1000.25);
+    }
+
+    [Fact]
+    public void AnalyzeSweep_LowStartWithShortInterval_AnalyzesBursts()
+    {
+        var (code, output) = Run("-analyzesweep", GenerateSweep(), "-sweepstart", "20", "-sweepoct", "3", "-sweepinterval", "200");
+
+        Assert.Equal(0, code);
+        Assert.Contains("Burst 1: 20.0 Hz", output);
+    }
+
     internal static void AssertPng(string path) =>
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, File.ReadAllBytes(path).Take(8));
 
@@ -167,6 +204,26 @@ public class CommandLineTests
         Assert.Equal(0, code);
         Assert.Contains("WAV type = SWEEP", output);
         Assert.True(File.Exists(ImgPath("dut_sweep_sweep.svg")));
+    }
+
+    [Fact]
+    public void Analyze_16BitSweepStartingEarly_RunsSweepAnalysis()
+    {
+        var samples = WavFile.Read(GenerateSweep(), out _).Skip(96000 * 3 / 10).ToArray();
+        var wav = GenPath("sweep_16bit.wav");
+        using (var w = new BinaryWriter(File.Create(wav)))
+        {
+            w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt "u8); w.Write(16);
+            w.Write((short)1); w.Write((short)1); w.Write(96000); w.Write(96000 * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8); w.Write(samples.Length * 2);
+            foreach (var s in samples) w.Write((short)(s >> 8));
+        }
+
+        var (code, output) = Run("-analyze", wav);
+
+        Assert.Equal(0, code);
+        Assert.Contains("WAV type = SWEEP", output);
+        Assert.Contains("Expected Bursts : 3", output);
     }
 
     [Fact]
