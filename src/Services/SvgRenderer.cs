@@ -33,54 +33,53 @@ public class SvgRenderer
     {
         // Compute envelope to find peak, area and threshold crossings, then 
         // do the alignment, shading and area accumulation on the oversampled master curve.
-        double areaMs2, linearArea = 0.0;
+        double areaMs2, refArea = 0.0;
         double[] envelope = HilbertTransform.ComputeEnvelope(samples, sampleRate, freq, thresholdDB, 
-            out areaMs2, out int nadcW, out _, out _);
+            out areaMs2, out int dutPeak, out _, out _);
         
         // The envelope is resampled onto a fixed 768 kHz master grid. Integer division means a
         // rate that does not divide 768000 evenly gives a master rate below 768000; 48000 gives
-        // 16x, 44100 gives 17x, so masterN is 749700.
+        // 16x, 44100 gives 17x, so masterRate is 749700.
         int masterSr = 768000;
         int oversample = masterSr / sampleRate;
-        // masterN is the effective oversampled rate in samples per second and is used as the time
-        // base everywhere downstream. It is not the array length.
-        int masterN = sampleRate * oversample;
+        // masterRate is the effective oversampled rate in samples per second and is used as the time
+        // base everywhere downstream.
+        int masterRate = sampleRate * oversample;
 
-        double[] etcDB;
-        etcDB = DSPHelper.OversampleEnvelope(envelope, oversample, YMin);
+        double[] etcDB = DSPHelper.OversampleEnvelope(envelope, oversample, YMin);
         
-        int ndutW = etcDB.Length;
+        int dutLen = etcDB.Length;
         // The peak index comes back in input-rate samples. Scaling it to the master grid lands on
         // the start of that sample's oversampled run, so the true maximum can sit up to one input
         // sample either side.
-        nadcW *= oversample;
-        int best = nadcW;
+        dutPeak *= oversample;
+        int best = dutPeak;
         // This refines the peak within plus or minus one input sample, clamped to the array
         // bounds. A strict '>' keeps the earliest of equal maxima.
-        for (int i = Math.Max(0, best - oversample); i <= Math.Min(ndutW - 1, best + oversample); i++)
+        for (int i = Math.Max(0, best - oversample); i <= Math.Min(dutLen - 1, best + oversample); i++)
             if (etcDB[i] > etcDB[best]) best = i;
-        nadcW = best;
+        dutPeak = best;
 
-        double[]? nrawStacked = null;
-        int nadcN = 0, xStartN = 0;
+        double[]? refEtcDB = null;
+        int refPeak = 0, xStartSample = 0;
 
         if (refSamples != null && refSamples.Length > 0)
         {
             // The reference uses the same rate, frequency, threshold and oversample factor as the
             // DUT, so both arrays share one index-to-time mapping. Its linear area becomes
-            // linearArea, the denominator of the percentage.
-            nrawStacked = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(refSamples, sampleRate, freq, thresholdDB, out linearArea, out nadcN, out _, out _), oversample, YMin);
-            nadcN *= oversample;
-            int bestRef = nadcN;
-            for (int i = Math.Max(0, bestRef - oversample); i <= Math.Min(nrawStacked.Length - 1, bestRef + oversample); i++)
-                if (nrawStacked[i] > nrawStacked[bestRef]) bestRef = i;
-            nadcN = bestRef;
+            // refArea, the denominator of the percentage.
+            refEtcDB = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(refSamples, sampleRate, freq, thresholdDB, out refArea, out refPeak, out _, out _), oversample, YMin);
+            refPeak *= oversample;
+            int bestRef = refPeak;
+            for (int i = Math.Max(0, bestRef - oversample); i <= Math.Min(refEtcDB.Length - 1, bestRef + oversample); i++)
+                if (refEtcDB[i] > refEtcDB[bestRef]) bestRef = i;
+            refPeak = bestRef;
 
             // Align via fractional -3dB point to fix t=0 anchor offset
-            double dutLeftMinus3 = FindMinus3dBIndex(etcDB, nadcW, searchLeft: true);
-            double dutRightMinus3 = FindMinus3dBIndex(etcDB, nadcW, searchLeft: false);
-            double refLeftMinus3 = FindMinus3dBIndex(nrawStacked, nadcN, searchLeft: true);
-            double refRightMinus3 = FindMinus3dBIndex(nrawStacked, nadcN, searchLeft: false);
+            double dutLeftMinus3 = FindMinus3dBIndex(etcDB, dutPeak, searchLeft: true);
+            double dutRightMinus3 = FindMinus3dBIndex(etcDB, dutPeak, searchLeft: false);
+            double refLeftMinus3 = FindMinus3dBIndex(refEtcDB, refPeak, searchLeft: true);
+            double refRightMinus3 = FindMinus3dBIndex(refEtcDB, refPeak, searchLeft: false);
 
             // The shift applies only when both left edges exist. The right edges feed only the
             // log.
@@ -95,25 +94,24 @@ public class SvgRenderer
                     // Rounding the shift only seeds the peak estimate. The loop below rescans the
                     // whole shifted array, excluding the first and last element. If the rounded
                     // index falls outside the array, the comparison reads out of bounds.
-                    nadcW += (int)Math.Round(shiftL);
+                    dutPeak += (int)Math.Round(shiftL);
                     for (int i = 1; i < etcDB.Length - 1; i++)
-                        if (etcDB[i] > etcDB[nadcW]) nadcW = i;
+                        if (etcDB[i] > etcDB[dutPeak]) dutPeak = i;
                 }
 
                 // The DUT edges are recomputed after shifting so the logged values describe the
                 // aligned curve.
-                dutLeftMinus3 = FindMinus3dBIndex(etcDB, nadcW, searchLeft: true);
-                dutRightMinus3 = FindMinus3dBIndex(etcDB, nadcW, searchLeft: false);
+                dutLeftMinus3 = FindMinus3dBIndex(etcDB, dutPeak, searchLeft: true);
+                dutRightMinus3 = FindMinus3dBIndex(etcDB, dutPeak, searchLeft: false);
                 
                 if (log != null)
                 {
-                    // totalMs holds samples per second, so index / totalMs * 1000 gives
-                    // milliseconds. For example, 384000 / 768000 * 1000 = 500 ms.
-                    double totalMs = masterN;
-                    log.Info($"    ETC Align  - left -3dB shift: {shiftL:F2} samples at {masterN / 1000}kHz");
-                    log.Info($"    ETC Peak   - DUT idx: {nadcW}  REF idx: {nadcN}");
-                    log.Info($"    ETC -3dB   - DUT L: {(dutLeftMinus3 >= 0 ? $"{(dutLeftMinus3 / totalMs * 1000):F4}" : "N/A")} ms  R: {(dutRightMinus3 >= 0 ? $"{(dutRightMinus3 / totalMs * 1000):F4}" : "N/A")} ms  W: {(dutLeftMinus3 >= 0 && dutRightMinus3 >= 0 ? $"{((dutRightMinus3 - dutLeftMinus3) / totalMs * 1000):F4}" : "N/A")} ms");
-                    log.Info($"    ETC -3dB   - REF L: {(refLeftMinus3 >= 0 ? $"{(refLeftMinus3 / totalMs * 1000):F4}" : "N/A")} ms  R: {(refRightMinus3 >= 0 ? $"{(refRightMinus3 / totalMs * 1000):F4}" : "N/A")} ms  W: {(refLeftMinus3 >= 0 && refRightMinus3 >= 0 ? $"{((refRightMinus3 - refLeftMinus3) / totalMs * 1000):F4}" : "N/A")} ms");
+                    // index / masterRate * 1000 gives milliseconds. For example, 384000 / 768000 *
+                    // 1000 = 500 ms.
+                    log.Info($"    ETC Align  - left -3dB shift: {shiftL:F2} samples at {masterRate / 1000}kHz");
+                    log.Info($"    ETC Peak   - DUT idx: {dutPeak}  REF idx: {refPeak}");
+                    log.Info($"    ETC -3dB   - DUT L: {(dutLeftMinus3 >= 0 ? $"{(dutLeftMinus3 / masterRate * 1000):F4}" : "N/A")} ms  R: {(dutRightMinus3 >= 0 ? $"{(dutRightMinus3 / masterRate * 1000):F4}" : "N/A")} ms  W: {(dutLeftMinus3 >= 0 && dutRightMinus3 >= 0 ? $"{((dutRightMinus3 - dutLeftMinus3) / masterRate * 1000):F4}" : "N/A")} ms");
+                    log.Info($"    ETC -3dB   - REF L: {(refLeftMinus3 >= 0 ? $"{(refLeftMinus3 / masterRate * 1000):F4}" : "N/A")} ms  R: {(refRightMinus3 >= 0 ? $"{(refRightMinus3 / masterRate * 1000):F4}" : "N/A")} ms  W: {(refLeftMinus3 >= 0 && refRightMinus3 >= 0 ? $"{((refRightMinus3 - refLeftMinus3) / masterRate * 1000):F4}" : "N/A")} ms");
                 }
             }
             else
@@ -122,7 +120,7 @@ public class SvgRenderer
                 if (log != null) log.Info("    ETC Align  - Could not find -3dB crossings, falling back to peak alignment");
                 // This is an integer whole-sample shift. Samples moved past either end are
                 // dropped, and vacated slots are filled with YMin (-60 dB).
-                int shift = nadcN - nadcW;
+                int shift = refPeak - dutPeak;
                 if (shift != 0)
                 {
                     var aligned = new double[etcDB.Length];
@@ -135,20 +133,20 @@ public class SvgRenderer
                     }
                     etcDB = aligned;
                     // After this shift the DUT peak sits at the reference peak index.
-                    nadcW = nadcN;
+                    dutPeak = refPeak;
                 }
             }
 
             // Recompute x-axis start index based on aligned reference threshold
-            for (int i = 0; i < nrawStacked.Length; i++)
-                if (nrawStacked[i] > -54.9) { xStartN = i; break; }
+            for (int i = 0; i < refEtcDB.Length; i++)
+                if (refEtcDB[i] > -54.9) { xStartSample = i; break; }
         }
         else
         {
             // Without a reference, the DUT curve sets its own start index by the same -54.9 dB
             // rule.
             for (int i = 0; i < etcDB.Length; i++)
-                if (etcDB[i] > -54.9) { xStartN = i; break; }
+                if (etcDB[i] > -54.9) { xStartSample = i; break; }
         }
         
         // The x span is 16 periods of the burst frequency, rounded to whole ms or tens of ms. For
@@ -227,30 +225,30 @@ public class SvgRenderer
         }
 
         // DUT Gold shaded area (fill between etcDB and threshold when above threshold)
-        RenderDutShadedArea(sb, etcDB, ndutW, masterN, xMax, thresholdDB, xStartN, pyThresh);
+        RenderDutShadedArea(sb, etcDB, dutLen, masterRate, xMax, thresholdDB, xStartSample, pyThresh);
 
         // Reference curve (blue) if provided
-        if (nrawStacked != null && nrawStacked.Length > 0)
+        if (refEtcDB != null && refEtcDB.Length > 0)
         {
-            // The reference uses the same xStartN as the DUT, so index i on screen corresponds to
+            // The reference uses the same xStartSample as the DUT, so index i on screen corresponds to
             // the same master sample in both arrays.
-            RenderReferenceCurve(sb, nrawStacked, masterN, xMax, xStartN);
+            RenderReferenceCurve(sb, refEtcDB, masterRate, xMax, xStartSample);
 
             // Crosshatch gold (DUT excess) and blue (DUT deficit)
-            RenderCrosshatchDifferences(sb, etcDB, ndutW, nrawStacked, masterN, xMax, thresholdDB, xStartN);
+            RenderCrosshatchDifferences(sb, etcDB, dutLen, refEtcDB, masterRate, xMax, thresholdDB, xStartSample);
         }
 
         // DUT ETC curve (red-purple / magenta) plotted last so it is on top of area fills
-        RenderDutCurve(sb, etcDB, ndutW, masterN, xMax, xStartN);
+        RenderDutCurve(sb, etcDB, dutLen, masterRate, xMax, xStartSample);
 
         // ETC alignment markers (peak lines and -3dB crossing lines)
         if (etcMarkers)
-            RenderEtcMarkers(sb, etcDB, ndutW, masterN, xMax, xStartN,
-                             nrawStacked, "#D02090", "#4488FF");
+            RenderEtcMarkers(sb, etcDB, dutLen, masterRate, xMax, xStartSample,
+                             refEtcDB, "#D02090", "#4488FF");
 
         // Legend (top right inside plot)
         int legendX = ML + PW - 160;
-        if (nrawStacked != null)
+        if (refEtcDB != null)
         {
             sb.AppendLine($"<rect x='{legendX}' y='{70}' width='15' height='3' fill='#D02090'/>");
             sb.AppendLine($"<text x='{legendX + 20}' y='{74}' font-family='Arial' font-size='11' fill='#ffffff'>DUT Response</text>");
@@ -272,37 +270,37 @@ public class SvgRenderer
         }
 
         // Bottom row: Ref area, DUT area, absolute and percentage difference
-        if (nrawStacked != null)
+        if (refEtcDB != null)
         {
             // The threshold is converted from dB to a linear amplitude ratio. For example, -40 dB
             // gives 0.01.
             double linearThresholdRatio = Math.Pow(10.0, thresholdDB / 20.0);
             double totalOverlappingAreaMs2 = 0;
-            // This is seconds per master sample, not microseconds, despite the name. Multiplying
-            // it by 1000 in the sum converts it to milliseconds.
-            double msPerSampleUs = 1.0 / masterN;
+            // Multiplying the seconds per master sample by 1000 in the sum converts it to
+            // milliseconds.
+            double secondsPerSample = 1.0 / masterRate;
             
-            int minLen = Math.Min(etcDB.Length, nrawStacked.Length);
+            int minLen = Math.Min(etcDB.Length, refEtcDB.Length);
             // This uses trapezoidal integration of |DUT - Ref| in linear amplitude, scaled by
             // 1000, over each step dt in ms. A segment counts when either curve's left sample
             // reaches the threshold. Only the overlapping length of the two arrays is used.
             for (int i = 0; i < minLen - 1; i++)
             {
                 double linDutI = Math.Pow(10.0, etcDB[i] / 20.0), linDutI1 = Math.Pow(10.0, etcDB[i + 1] / 20.0);
-                double linRefI = Math.Pow(10.0, nrawStacked[i] / 20.0), linRefI1 = Math.Pow(10.0, nrawStacked[i + 1] / 20.0);
+                double linRefI = Math.Pow(10.0, refEtcDB[i] / 20.0), linRefI1 = Math.Pow(10.0, refEtcDB[i + 1] / 20.0);
                 
                 if (linDutI >= linearThresholdRatio || linRefI >= linearThresholdRatio)
                 {
                     double diffIMs2 = Math.Abs(linDutI - linRefI) * 1000.0;
                     double diffI1Ms2 = Math.Abs(linDutI1 - linRefI1) * 1000.0;
-                    totalOverlappingAreaMs2 += 0.5 * (diffIMs2 + diffI1Ms2) * msPerSampleUs * 1000.0;
+                    totalOverlappingAreaMs2 += 0.5 * (diffIMs2 + diffI1Ms2) * secondsPerSample * 1000.0;
                 }
             }
             // The percentage is taken relative to the reference's own linear area. It reads 0 when
             // that area is not positive, which avoids a division by zero.
-            double percentDiff = linearArea > 0 ? (totalOverlappingAreaMs2 / linearArea) * 100.0 : 0;
+            double percentDiff = refArea > 0 ? (totalOverlappingAreaMs2 / refArea) * 100.0 : 0;
             
-            sb.AppendLine($"<text x='{330}' y='{785}' font-family='Arial' font-size='14' font-weight='bold' text-anchor='middle' fill='#4488FF'>{string.Format(Inv, "Ref: {0:F2} ms²", linearArea)}</text>");
+            sb.AppendLine($"<text x='{330}' y='{785}' font-family='Arial' font-size='14' font-weight='bold' text-anchor='middle' fill='#4488FF'>{string.Format(Inv, "Ref: {0:F2} ms²", refArea)}</text>");
             sb.AppendLine($"<text x='{510}' y='{785}' font-family='Arial' font-size='14' font-weight='bold' text-anchor='middle' fill='#D02090'>{string.Format(Inv, "DUT: {0:F2} ms²", areaMs2)}</text>");
             sb.AppendLine($"<text x='{690}' y='{785}' font-family='Arial' font-size='14' font-weight='bold' text-anchor='middle' fill='#FFD700'>{string.Format(Inv, "|Diff|: {0:F2} ms²", totalOverlappingAreaMs2)}</text>");
             sb.AppendLine($"<text x='{870}' y='{785}' font-family='Arial' font-size='14' font-weight='bold' text-anchor='middle' fill='#00FF88'>{string.Format(Inv, "|Diff|: {0:F1}%", percentDiff)}</text>");
@@ -667,7 +665,7 @@ public class SvgRenderer
         // This uses the same master grid as RenderEtc, so both charts share the same time base for
         // a given input rate.
         int oversample = masterSr / sampleRate;
-        int masterN = sampleRate * oversample;
+        int masterRate = sampleRate * oversample;
 
         // ---- Oversample all input arrays first, then determine peaks ----
         // Do peak detection on the oversampled data so peak sample indices are accurate.
@@ -675,43 +673,43 @@ public class SvgRenderer
 
         // Each DUT peak is refined on the oversampled array, within plus or minus one input sample
         // of the coarse peak.
-        double[] etcA = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(samplesA, sampleRate, freq, thresholdDB, out areaMsA, out int nadcWA, out _, out _), oversample, YMin);
-        nadcWA *= oversample;
-        int bestA = nadcWA;
+        double[] etcA = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(samplesA, sampleRate, freq, thresholdDB, out areaMsA, out int peakA, out _, out _), oversample, YMin);
+        peakA *= oversample;
+        int bestA = peakA;
         for (int i = Math.Max(0, bestA - oversample); i <= Math.Min(etcA.Length - 1, bestA + oversample); i++)
             if (etcA[i] > etcA[bestA]) bestA = i;
-        nadcWA = bestA;
+        peakA = bestA;
 
-        double[] etcB = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(samplesB, sampleRate, freq, thresholdDB, out areaMsB, out int nadcWB, out int _, out _), oversample, YMin);
-        nadcWB *= oversample;
-        int bestB = nadcWB;
+        double[] etcB = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(samplesB, sampleRate, freq, thresholdDB, out areaMsB, out int peakB, out int _, out _), oversample, YMin);
+        peakB *= oversample;
+        int bestB = peakB;
         for (int i = Math.Max(0, bestB - oversample); i <= Math.Min(etcB.Length - 1, bestB + oversample); i++)
             if (etcB[i] > etcB[bestB]) bestB = i;
-        nadcWB = bestB;
+        peakB = bestB;
 
         double[]? refOversampled = null;
-        int nadcN = 0;
+        int refPeak = 0;
         if (refSamples != null && refSamples.Length > 0)
         {
-            refOversampled = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(refSamples, sampleRate, freq, thresholdDB, out refAreaMs, out nadcN, out int _, out _), oversample, YMin);
-            nadcN *= oversample;
-            int bestRef = nadcN;
+            refOversampled = DSPHelper.OversampleEnvelope(HilbertTransform.ComputeEnvelope(refSamples, sampleRate, freq, thresholdDB, out refAreaMs, out refPeak, out int _, out _), oversample, YMin);
+            refPeak *= oversample;
+            int bestRef = refPeak;
             for (int i = Math.Max(0, bestRef - oversample); i <= Math.Min(refOversampled.Length - 1, bestRef + oversample); i++)
                 if (refOversampled[i] > refOversampled[bestRef]) bestRef = i;
-            nadcN = bestRef;
+            refPeak = bestRef;
         }
 
         // ---- Align DUT arrays against Reference via fractional -3dB left edge matching ----
-        double areaMsADelta = 0, areaMsBDelta = 0;
+        double percentA = 0, percentB = 0;
         double diffA = 0, diffB = 0;
-        int peakDbThreshIdx = 0;
+        int xStartSample = 0;
 
         if (refOversampled != null)
         {
             // Compute -3dB left edges for REF, DUT A, DUT B
-            double refLeft   = FindMinus3dBIndex(refOversampled,   nadcN,  searchLeft: true);
-            double dutLeftA  = FindMinus3dBIndex(etcA,   nadcWA, searchLeft: true);
-            double dutLeftB  = FindMinus3dBIndex(etcB,   nadcWB, searchLeft: true);
+            double refLeft   = FindMinus3dBIndex(refOversampled,   refPeak,  searchLeft: true);
+            double dutLeftA  = FindMinus3dBIndex(etcA,   peakA, searchLeft: true);
+            double dutLeftB  = FindMinus3dBIndex(etcB,   peakB, searchLeft: true);
 
             // A and B are each shifted independently to the reference's left -3 dB edge. A curve
             // without a found edge stays unshifted.
@@ -721,9 +719,9 @@ public class SvgRenderer
                 if (Math.Abs(shiftA) > 0.01)  // only shift if alignment error is meaningful
                 {
                     etcA = DSPHelper.FractionalShift(etcA, shiftA, YMin);
-                    nadcWA += (int)Math.Round(shiftA);
+                    peakA += (int)Math.Round(shiftA);
                     for (int i = 1; i < etcA.Length - 1; i++)
-                        if (etcA[i] > etcA[nadcWA]) nadcWA = i;
+                        if (etcA[i] > etcA[peakA]) peakA = i;
                 }
             }
 
@@ -733,15 +731,15 @@ public class SvgRenderer
                 if (Math.Abs(shiftB) > 0.01)
                 {
                     etcB = DSPHelper.FractionalShift(etcB, shiftB, YMin);
-                    nadcWB += (int)Math.Round(shiftB);
+                    peakB += (int)Math.Round(shiftB);
                     for (int i = 1; i < etcB.Length - 1; i++)
-                        if (etcB[i] > etcB[nadcWB]) nadcWB = i;
+                        if (etcB[i] > etcB[peakB]) peakB = i;
                 }
             }
 
             // Integrate area differences on the oversampled base
             double linThresh = Math.Pow(10.0, thresholdDB / 20.0);
-            double msPerSampleUs = 1.0 / masterN;
+            double secondsPerSample = 1.0 / masterRate;
 
             // This is the same trapezoidal |DUT - Ref| integral as the single chart, computed here
             // per DUT. A and B are integrated separately against the same reference.
@@ -750,28 +748,28 @@ public class SvgRenderer
                 double lin1 = Math.Pow(10.0, etcA[i] / 20.0), lin1n = Math.Pow(10.0, etcA[i + 1] / 20.0);
                 double lin2 = Math.Pow(10.0, refOversampled[i] / 20.0), lin2n = Math.Pow(10.0, refOversampled[i + 1] / 20.0);
                 if (lin1 >= linThresh || lin2 >= linThresh)
-                    diffA += 0.5 * (Math.Abs(lin1 - lin2) * 1000.0 + Math.Abs(lin1n - lin2n) * 1000.0) * msPerSampleUs * 1000.0;
+                    diffA += 0.5 * (Math.Abs(lin1 - lin2) * 1000.0 + Math.Abs(lin1n - lin2n) * 1000.0) * secondsPerSample * 1000.0;
             }
-            areaMsADelta = (refAreaMs > 0) ? (diffA / refAreaMs) * 100.0 : 0;
+            percentA = (refAreaMs > 0) ? (diffA / refAreaMs) * 100.0 : 0;
 
             for (int i = 0; i < Math.Min(etcB.Length, refOversampled.Length) - 1; i++)
             {
                 double lin1 = Math.Pow(10.0, etcB[i] / 20.0), lin1n = Math.Pow(10.0, etcB[i + 1] / 20.0);
                 double lin2 = Math.Pow(10.0, refOversampled[i] / 20.0), lin2n = Math.Pow(10.0, refOversampled[i + 1] / 20.0);
                 if (lin1 >= linThresh || lin2 >= linThresh)
-                    diffB += 0.5 * (Math.Abs(lin1 - lin2) * 1000.0 + Math.Abs(lin1n - lin2n) * 1000.0) * msPerSampleUs * 1000.0;
+                    diffB += 0.5 * (Math.Abs(lin1 - lin2) * 1000.0 + Math.Abs(lin1n - lin2n) * 1000.0) * secondsPerSample * 1000.0;
             }
-            areaMsBDelta = (refAreaMs > 0) ? (diffB / refAreaMs) * 100.0 : 0;
+            percentB = (refAreaMs > 0) ? (diffB / refAreaMs) * 100.0 : 0;
 
             // Both DUT curves share the reference's start index so their alignment to it stays
             // visible.
-            for (int i = 0; i < refOversampled.Length; i++) if (refOversampled[i] > -54.9) { peakDbThreshIdx = i; break; }
+            for (int i = 0; i < refOversampled.Length; i++) if (refOversampled[i] > -54.9) { xStartSample = i; break; }
         }
         else
         {
             // Without a reference, A alone sets the plot origin and no area differences are
             // computed. In that case the legend percentages show 0.
-            for (int i = 0; i < etcA.Length; i++) if (etcA[i] > -54.9) { peakDbThreshIdx = i; break; }
+            for (int i = 0; i < etcA.Length; i++) if (etcA[i] > -54.9) { xStartSample = i; break; }
         }
 
         // ---- xMax: 16 cycles in ms ----
@@ -814,17 +812,17 @@ public class SvgRenderer
         sb.AppendLine($"<text x='{ML + PW + 5}' y='{F(pyThresh + 10)}' font-family='Arial' font-size='11' fill='#AAAA00'>({(int)thresholdDB} dB)</text>");
 
         if (refOversampled != null && refOversampled.Length > 0)
-            RenderReferenceCurve(sb, refOversampled, masterN, xMax, peakDbThreshIdx);
+            RenderReferenceCurve(sb, refOversampled, masterRate, xMax, xStartSample);
 
         // Plot A first, then B on top
-        RenderGenericCurve(sb, etcA, etcA.Length, masterN, xMax, peakDbThreshIdx, "#D02090", 2.0);
-        RenderGenericCurve(sb, etcB, etcB.Length, masterN, xMax, peakDbThreshIdx, "#00FF2A", 2.0);
+        RenderGenericCurve(sb, etcA, etcA.Length, masterRate, xMax, xStartSample, "#D02090", 2.0);
+        RenderGenericCurve(sb, etcB, etcB.Length, masterRate, xMax, xStartSample, "#00FF2A", 2.0);
 
         int legendX = ML + PW - 210;
         sb.AppendLine($"<rect x='{legendX}' y='{70}' width='15' height='3' fill='#D02090'/>");
-        sb.AppendLine($"<text x='{legendX + 20}' y='{74}' font-family='Arial' font-size='11' fill='#ffffff'>{labelA} ({areaMsADelta:F1}%)</text>");
+        sb.AppendLine($"<text x='{legendX + 20}' y='{74}' font-family='Arial' font-size='11' fill='#ffffff'>{labelA} ({percentA:F1}%)</text>");
         sb.AppendLine($"<rect x='{legendX}' y='{85}' width='15' height='3' fill='#00FF2A'/>");
-        sb.AppendLine($"<text x='{legendX + 20}' y='{89}' font-family='Arial' font-size='11' fill='#ffffff'>{labelB} ({areaMsBDelta:F1}%)</text>");
+        sb.AppendLine($"<text x='{legendX + 20}' y='{89}' font-family='Arial' font-size='11' fill='#ffffff'>{labelB} ({percentB:F1}%)</text>");
         if (refOversampled != null)
         {
             sb.AppendLine($"<rect x='{legendX}' y='{100}' width='15' height='3' fill='#4488FF'/>");
@@ -837,8 +835,8 @@ public class SvgRenderer
             // A positive delta means A deviates more from the reference than B does.
             double delta = diffA - diffB; // Positive means Pink is worse than Green
             sb.AppendLine($"<text x='{150}' y='{785}' font-family='Arial' font-size='13' font-weight='bold' text-anchor='middle' fill='#4488FF'>{string.Format(Inv, "Ref: {0:F2} ms²", refAreaMs)}</text>");
-            sb.AppendLine($"<text x='{370}' y='{785}' font-family='Arial' font-size='13' font-weight='bold' text-anchor='middle' fill='#D02090'>{string.Format(Inv, "{0} |Diff|: {1:F2} ms²  ({2:F1}%)", labelA, diffA, areaMsADelta)}</text>");
-            sb.AppendLine($"<text x='{630}' y='{785}' font-family='Arial' font-size='13' font-weight='bold' text-anchor='middle' fill='#00FF2A'>{string.Format(Inv, "{0} |Diff|: {1:F2} ms²  ({2:F1}%)", labelB, diffB, areaMsBDelta)}</text>");
+            sb.AppendLine($"<text x='{370}' y='{785}' font-family='Arial' font-size='13' font-weight='bold' text-anchor='middle' fill='#D02090'>{string.Format(Inv, "{0} |Diff|: {1:F2} ms²  ({2:F1}%)", labelA, diffA, percentA)}</text>");
+            sb.AppendLine($"<text x='{630}' y='{785}' font-family='Arial' font-size='13' font-weight='bold' text-anchor='middle' fill='#00FF2A'>{string.Format(Inv, "{0} |Diff|: {1:F2} ms²  ({2:F1}%)", labelB, diffB, percentB)}</text>");
             // These format sections force an explicit sign on the delta, with zero shown unsigned.
             sb.AppendLine($"<text x='{910}' y='{785}' font-family='Arial' font-size='13' font-weight='bold' text-anchor='middle' fill='#966CFF'>{string.Format(Inv, "Delta |Diff|: {0:+0.00;-0.00;0.00} ms²  ({1:+0.0;-0.0;0.0}%)", delta, refAreaMs > 0 ? (delta / refAreaMs) * 100.0 : 0.0)}</text>");
         }
