@@ -29,7 +29,6 @@ public class SweepAnalyzer
         if (opts.SetNoiseFloor) opts.NoiseFloor = true;
 
         long peakAmp = AudioConstants.GetPeakAmplitude(3.0);
-        const double a0 = 0.42659071367153911, a1 = 0.49656061908856409, a2 = 0.076848667239896824;
         const double tau = 2.0 * Math.PI;
 
         string input = _dirs.ResolveInputPath(opts.InputPath);
@@ -118,13 +117,13 @@ public class SweepAnalyzer
             dtmf = DecodeDtmfString(samples, dtmfStart, dtmfNumDigits, dtmfToneDur, dtmfSymDur, sr, out bandUsed);
             // The header has 17 digits. The first must be '2', and the remaining 16 must pass the
             // range check; anything else counts as not decoded.
-            if (dtmf.Length != 17 || dtmf[0] != '2' || !ValidateDtmfParams(dtmf.Substring(1)))
+            if (dtmf.Length != dtmfNumDigits || dtmf[0] != '2' || !ValidateDtmfParams(dtmf.Substring(1)))
                 dtmf = "";
         }
 
         // The code retries at 10 ms steps out to ±125 ms, alternating later and earlier offsets.
         // The first offset that validates wins.
-        if (dtmf.Length != 17)
+        if (dtmf.Length != dtmfNumDigits)
         {
             int step = (int)(sr * 0.01);
             for (int offset = step; offset <= searchRange; offset += step)
@@ -133,7 +132,7 @@ public class SweepAnalyzer
                 if (tryStart + dtmfTotalSamples <= samples.Length)
                 {
                     string tryDtmf = DecodeDtmfString(samples, tryStart, dtmfNumDigits, dtmfToneDur, dtmfSymDur, sr, out string tryBand);
-                    if (tryDtmf.Length == 17 && tryDtmf[0] == '2' && ValidateDtmfParams(tryDtmf.Substring(1)))
+                    if (tryDtmf.Length == dtmfNumDigits && tryDtmf[0] == '2' && ValidateDtmfParams(tryDtmf.Substring(1)))
                     {
                         dtmf = tryDtmf;
                         bandUsed = tryBand;
@@ -145,7 +144,7 @@ public class SweepAnalyzer
                 if (tryStart2 >= 0 && tryStart2 + dtmfTotalSamples <= samples.Length)
                 {
                     string tryDtmf = DecodeDtmfString(samples, tryStart2, dtmfNumDigits, dtmfToneDur, dtmfSymDur, sr, out string tryBand);
-                    if (tryDtmf.Length == 17 && tryDtmf[0] == '2' && ValidateDtmfParams(tryDtmf.Substring(1)))
+                    if (tryDtmf.Length == dtmfNumDigits && tryDtmf[0] == '2' && ValidateDtmfParams(tryDtmf.Substring(1)))
                     {
                         dtmf = tryDtmf;
                         bandUsed = tryBand;
@@ -158,7 +157,7 @@ public class SweepAnalyzer
 
         // The offsets are fixed: start Hz (5 digits), end Hz (5), fraction of an octave (2), and
         // interval in ms (4).
-        if (dtmf.Length == 17 && dtmf[0] == '2')
+        if (dtmf.Length == dtmfNumDigits && dtmf[0] == '2')
         {
             decodedDtmf = dtmf;
             decodedBand = bandUsed;
@@ -185,8 +184,7 @@ public class SweepAnalyzer
         bool driftCorrected = false;
 
         // The PRN is expected after the 17-symbol header plus the 1 s wait.
-        int prnTotalSamples = 17 * dtmfSymDur;
-        int expectedPrnStart = dtmfStart + prnTotalSamples + waitBeforeSilence;
+        int expectedPrnStart = dtmfStart + dtmfTotalSamples + waitBeforeSilence;
 
         if (dtmfDecoded)
         {
@@ -208,21 +206,20 @@ public class SweepAnalyzer
             prnLag = DSPHelper.RefinePRNSubSample(
                 samples, expectedPrnSignal,
                 refineSearchStart, refineSearchEnd,
-                2, out double coarseResult, out double sub,
+                2, out double startCorrResult, out double sub,
                 out _, out _, out _);
-            int coarseFinePRNLag = prnLag;
 
             double expectedCorr = DSPHelper.ExpectedCorrelation(expectedPrnSignal, 2, peakAmp * 0.5);
-            double corrRatio = expectedCorr > 0 ? coarseResult / expectedCorr : 0;
-            _log.Info($"  Start PRN: lag={coarseFinePRNLag}, sub={sub:F4}, corr={coarseResult:E3}, expected={expectedCorr:E3}, ratio={corrRatio:F4}");
+            double corrRatio = expectedCorr > 0 ? startCorrResult / expectedCorr : 0;
+            _log.Info($"  Start PRN: lag={prnLag}, sub={sub:F4}, corr={startCorrResult:E3}, expected={expectedCorr:E3}, ratio={corrRatio:F4}");
 
             // A weak correlation still marks the start as detected, but it falls back to the
             // nominal position computed from the header timing.
             if (corrRatio > 0.05)
             {
                 startPrnDetected = true;
-                startPrnCorrelationLag = coarseFinePRNLag;
-                startPrnPreciseSample = coarseFinePRNLag + sub;
+                startPrnCorrelationLag = prnLag;
+                startPrnPreciseSample = prnLag + sub;
                 _log.Info($"  PRN correlated at {startPrnCorrelationLag} + {sub:F4} (HP cutoff {hpFreq:F0} Hz)");
             }
             else
@@ -289,9 +286,7 @@ public class SweepAnalyzer
 
         if (startPrnDetected && endPrnCorrelationLag > 0 && dtmfDecoded)
         {
-            // The name says "Ms", but this value is the burst interval already converted to
-            // samples.
-            int decodedIntervalMs = (int)Math.Round((double)decodedInterval * sr / 1000.0);
+            int decodedIntervalSamples = (int)Math.Round((double)decodedInterval * sr / 1000.0);
 
             double testFreq = decodedStart;
             double factor = Math.Pow(2.0, 1.0 / decodedOct);
@@ -315,7 +310,7 @@ public class SweepAnalyzer
             // fade-out. This only matches if the end PRN follows the fade directly.
             double expectedMeasuredFromStart =
                 prnNumSamples + waitAfterSilence +
-                (double)numSweepSteps * decodedIntervalMs +
+                (double)numSweepSteps * decodedIntervalSamples +
                 silenceAfterSweep + fadeOut;
 
             double measuredSpan = endPrnPreciseSample - startPrnPreciseSample;
@@ -420,14 +415,14 @@ public class SweepAnalyzer
         {
             frequencies = new List<double>();
             double freq = opts.SweepStart;
-            double f = Math.Pow(2.0, 1.0 / opts.SweepOct);
+            double octMult = Math.Pow(2.0, 1.0 / opts.SweepOct);
             double maxFreq = decodedEnd > 0 ? decodedEnd : 20000;
             while (freq <= maxFreq)
             {
                 // Frequencies are rounded to whole hertz, so labels, file names and the
                 // cycle-based window sizes use integers.
                 frequencies.Add(Math.Round(freq));
-                freq *= f;
+                freq *= octMult;
             }
 
             burstIntervalMs = opts.SweepInterval;
@@ -485,11 +480,11 @@ public class SweepAnalyzer
 
             // With no known frequency, 1000 Hz is used for window sizing until the frequency is
             // detected from the burst.
-            int cycleSpan = freq > 0 ? (int)freq : 1000;
+            int windowFreq = freq > 0 ? (int)freq : 1000;
             // The RMS window covers about four cycles of the burst frequency. It is clamped to at
             // least 100 samples and at most half the burst. For example, 1 kHz at 48 kHz gives
             // 192.
-            int windowSize = Math.Clamp((int)Math.Round(sr * 4.0 / cycleSpan),
+            int windowSize = Math.Clamp((int)Math.Round(sr * 4.0 / windowFreq),
                 100, burstLen / 2);
 
             double maxRms = 0;
@@ -529,48 +524,45 @@ public class SweepAnalyzer
             // The analysed span starts with a 500-sample lead-in plus a window of WindowPeriods
             // cycles. It is at least the lead-in plus the reference tone, and never longer than
             // the burst, which wins when the two conflict.
-            int cosineDilationInSamples = Math.Clamp(
+            int analysisSamples = Math.Clamp(
                 500 + (int)Math.Round((double)sr * opts.WindowPeriods / freq),
                 Math.Min(500 + sineSamples, burstLen), burstLen);
 
-            int burstStart = 0;
-            int burstEnd = maxRmsIdx - burstStart;
-            int halfBurst = burstEnd;
             // If the DUT peak plus two tone lengths would fall past the span, the span is widened
             // to include the decay tail after the peak.
-            if (halfBurst + sineSamples * 2 > cosineDilationInSamples)
-                cosineDilationInSamples = Math.Min(burstLen, halfBurst + sineSamples * 2 + rightSamples);
+            if (maxRmsIdx + sineSamples * 2 > analysisSamples)
+                analysisSamples = Math.Min(burstLen, maxRmsIdx + sineSamples * 2 + rightSamples);
 
-            cosineDilationInSamples = Math.Min(cosineDilationInSamples, burstLen - burstStart);
-            var enhancedBurst = new int[cosineDilationInSamples];
-            Array.Copy(burst, burstStart, enhancedBurst, 0, cosineDilationInSamples);
+            analysisSamples = Math.Min(analysisSamples, burstLen);
+            var dutSpan = new int[analysisSamples];
+            Array.Copy(burst, 0, dutSpan, 0, analysisSamples);
 
-            double refMax = 0;
-            for (int i = 0; i < cosineDilationInSamples; i++)
+            double dutMax = 0;
+            for (int i = 0; i < analysisSamples; i++)
             {
-                double absVal = Math.Abs(enhancedBurst[i]);
-                if (absVal > refMax) refMax = absVal;
+                double absVal = Math.Abs(dutSpan[i]);
+                if (absVal > dutMax) dutMax = absVal;
             }
 
-            var cosineSignal = new int[cosineDilationInSamples];
+            var refSignal = new int[analysisSamples];
             // The reference tone starts 500 samples in, which matches the lead-in reserved in the
             // span length above.
-            int cosStart = Math.Max(0, 500);
-            double cosDen = Math.Max(sineSamples - 1, 1);
-            for (int i = 0; i < sineSamples && cosStart + i < cosineDilationInSamples; i++)
+            int refStart = 500;
+            double refDenom = Math.Max(sineSamples - 1, 1);
+            for (int i = 0; i < sineSamples && refStart + i < analysisSamples; i++)
             {
-                double t = tau * i / cosDen;
+                double t = tau * i / refDenom;
                 // A three-term cosine window shapes the reference tone so that its envelope rises
                 // and falls smoothly over sineSamples.
-                double w = a0 - a1 * Math.Cos(t) + a2 * Math.Cos(2.0 * t);
-                cosineSignal[cosStart + i] = (int)Math.Round(
+                double w = AudioConstants.A0 - AudioConstants.A1 * Math.Cos(t) + AudioConstants.A2 * Math.Cos(2.0 * t);
+                refSignal[refStart + i] = (int)Math.Round(
                     w * Math.Sin(tau * freq * i / sr) * peakAmp);
             }
 
             double[] dutEnvelope = HilbertTransform.ComputeEnvelope(
-                enhancedBurst, sr, freq, thresholdDB, out double dutArea, out int dutPeakSample, out _, out _);
+                dutSpan, sr, freq, thresholdDB, out double dutArea, out int dutPeakSample, out _, out _);
             double[] refEnvelope = HilbertTransform.ComputeEnvelope(
-                cosineSignal, sr, freq, thresholdDB, out double refArea, out int refPeakSample, out _, out _);
+                refSignal, sr, freq, thresholdDB, out double refArea, out int refPeakSample, out _, out _);
 
             // Integer division: at 48 kHz the factor is 16, giving 768 kHz. At 44.1 kHz it is 17,
             // giving 749.7 kHz, so the envelope rate is not always 768 kHz. A rate above 768000
@@ -619,7 +611,7 @@ public class SweepAnalyzer
             // For example, -40 dB becomes 0.01.
             double linearThresh = Math.Pow(10.0, thresholdDB / 20.0);
             double diffAreaMs2 = 0;
-            double dt_ms = 1.0 / oversampledSampleRate;
+            double dtSeconds = 1.0 / oversampledSampleRate;
             int pointCount = Math.Min(dutEtcDB.Length, refEtcDB.Length);
             // Trapezoidal integration of |DUT − REF| in linear amplitude. Each point's
             // contribution depends on the oversampled spacing 1/oversampledSampleRate.
@@ -633,31 +625,30 @@ public class SweepAnalyzer
                 {
                     double diff1 = Math.Abs(dutLin1 - refLin1) * 1000.0;
                     double diff2 = Math.Abs(dutLin2 - refLin2) * 1000.0;
-                    diffAreaMs2 += 0.5 * (diff1 + diff2) * dt_ms * 1000.0;
+                    diffAreaMs2 += 0.5 * (diff1 + diff2) * dtSeconds * 1000.0;
                 }
             }
             // The difference is reported as a percentage of the reference area and capped at 200%.
             // A zero reference area reports 0.
             double ratioPercent = refArea > 0 ? Math.Min(diffAreaMs2 / refArea * 100.0, 200.0) : 0;
 
-            double left3dBDb = FindMinus3dBIndex(dutEtcDB, dutPeakSample, searchLeft: true);
-            double right3dBDb = FindMinus3dBIndex(dutEtcDB, dutPeakSample, searchLeft: false);
+            double dutLeft3dB = FindMinus3dBIndex(dutEtcDB, dutPeakSample, searchLeft: true);
+            double dutRight3dB = FindMinus3dBIndex(dutEtcDB, dutPeakSample, searchLeft: false);
             double refLeft3dB = FindMinus3dBIndex(refEtcDB, refPeakSample, searchLeft: true);
             double refRight3dB = FindMinus3dBIndex(refEtcDB, refPeakSample, searchLeft: false);
-            double burstSampleRateForBins = oversampledSampleRate;
 
             _log.Info($"  Burst {n + 1}: {freq:F1} Hz - DUT: {dutArea:F2} ms^2, Ref: {refArea:F2} ms^2, |Diff|: {ratioPercent:F1}%");
             _log.Info($"    ETC Align  - left -3dB shift: {etc3dBShift:F2} samples at {oversampledSampleRate/1000}kHz");
-            _log.Info($"    ETC -3dB   - DUT L: {(left3dBDb >= 0 ? (left3dBDb / burstSampleRateForBins * 1000).ToString("F4") : "N/A")} ms  R: {(right3dBDb >= 0 ? (right3dBDb / burstSampleRateForBins * 1000).ToString("F4") : "N/A")} ms  W: {((left3dBDb >= 0 && right3dBDb >= 0) ? ((right3dBDb - left3dBDb) / burstSampleRateForBins * 1000).ToString("F4") : "N/A")} ms");
-            _log.Info($"    ETC -3dB   - REF L: {(refLeft3dB >= 0 ? (refLeft3dB / burstSampleRateForBins * 1000).ToString("F4") : "N/A")} ms  R: {(refRight3dB >= 0 ? (refRight3dB / burstSampleRateForBins * 1000).ToString("F4") : "N/A")} ms  W: {((refLeft3dB >= 0 && refRight3dB >= 0) ? ((refRight3dB - refLeft3dB) / burstSampleRateForBins * 1000).ToString("F4") : "N/A")} ms");
+            _log.Info($"    ETC -3dB   - DUT L: {(dutLeft3dB >= 0 ? (dutLeft3dB / oversampledSampleRate * 1000).ToString("F4") : "N/A")} ms  R: {(dutRight3dB >= 0 ? (dutRight3dB / oversampledSampleRate * 1000).ToString("F4") : "N/A")} ms  W: {((dutLeft3dB >= 0 && dutRight3dB >= 0) ? ((dutRight3dB - dutLeft3dB) / oversampledSampleRate * 1000).ToString("F4") : "N/A")} ms");
+            _log.Info($"    ETC -3dB   - REF L: {(refLeft3dB >= 0 ? (refLeft3dB / oversampledSampleRate * 1000).ToString("F4") : "N/A")} ms  R: {(refRight3dB >= 0 ? (refRight3dB / oversampledSampleRate * 1000).ToString("F4") : "N/A")} ms  W: {((refLeft3dB >= 0 && refRight3dB >= 0) ? ((refRight3dB - refLeft3dB) / oversampledSampleRate * 1000).ToString("F4") : "N/A")} ms");
 
             double plotNoiseFloor = -96;
-            if (noiseFloorEnabled && refMax > 0)
+            if (noiseFloorEnabled && dutMax > 0)
             {
                 // The dBFS floor is converted back to an amplitude, then expressed relative to
                 // this burst's own peak, so it lines up with the normalised ETC plot.
                 double noiseLin = 8388607.0 * Math.Pow(10.0, noiseFloorDb / 20.0);
-                plotNoiseFloor = 20.0 * Math.Log10(noiseLin / refMax);
+                plotNoiseFloor = 20.0 * Math.Log10(noiseLin / dutMax);
             }
 
             results.Add(new BurstResult
@@ -670,11 +661,11 @@ public class SweepAnalyzer
                 RatioPercent = ratioPercent,
                 DutEtcDB = dutEtcDB,
                 RefEtcDB = refEtcDB,
-                DutSamples = enhancedBurst,
-                RefSamples = cosineSignal,
+                DutSamples = dutSpan,
+                RefSamples = refSignal,
                 WindowSamples = dutEtcDB.Length,
                 EnvelopeSampleRate = oversampledSampleRate,
-                DutPeakAmplitude = refMax,
+                DutPeakAmplitude = dutMax,
                 NoiseFloorDb = plotNoiseFloor
             });
         }
@@ -707,9 +698,8 @@ public class SweepAnalyzer
 
         // The file is read a second time only to obtain the sample rate for the plots. If drift
         // was corrected, this is the nominal rate, not the resampled timeline.
-        int sr = 96000;
         WavFile.Read(_dirs.ResolveInputPath(opts.InputPath), out var info);
-        sr = info.SampleRate;
+        int sr = info.SampleRate;
 
         double thresholdDB = opts.ThresholdDb > 0
             ? -opts.ThresholdDb
@@ -1066,9 +1056,8 @@ public class SweepAnalyzer
 
         var inv = CultureInfo.InvariantCulture;
         const int columns = 5;
-        // rows is the number of panels on this page, not grid rows.
-        int rows = Math.Min(count, results.Count - startIdx);
-        int gridRows = (int)Math.Ceiling((double)rows / columns);
+        int panels = Math.Min(count, results.Count - startIdx);
+        int gridRows = (int)Math.Ceiling((double)panels / columns);
 
         const int graphW = 280;
         const int graphH = 200;
@@ -1076,8 +1065,8 @@ public class SweepAnalyzer
         const int rightMargin = 10;
         const int topMargin = 25;
         const int bottomMargin = 30;
-        const int labelW = graphW - leftMargin - rightMargin;
-        const int labelH = graphH - topMargin - bottomMargin;
+        const int plotW = graphW - leftMargin - rightMargin;
+        const int plotH = graphH - topMargin - bottomMargin;
         const int gridGap = 10;
 
         int totalWidth = columns * (graphW + gridGap) + gridGap;
@@ -1107,7 +1096,7 @@ public class SweepAnalyzer
         sb.AppendLine($"  </pattern>");
         sb.AppendLine($"</defs>");
 
-        for (int p = 0; p < rows; p++)
+        for (int p = 0; p < panels; p++)
         {
             var r = results[startIdx + p];
             int gridCol = p % columns;
@@ -1125,17 +1114,17 @@ public class SweepAnalyzer
             int gy = y + topMargin;
 
             string clipId = $"clip{p}";
-            sb.AppendLine($"<defs><clipPath id='{clipId}'><rect x='{gx}' y='{gy}' width='{labelW}' height='{labelH}'/></clipPath></defs>");
+            sb.AppendLine($"<defs><clipPath id='{clipId}'><rect x='{gx}' y='{gy}' width='{plotW}' height='{plotH}'/></clipPath></defs>");
 
             // Each panel spans 16 periods of the burst frequency. For example, 1 kHz gives 16 ms.
             double windowMs = 1000.0 / r.Frequency * 16.0;
 
-            sb.AppendLine($"<line x1='{gx}' y1='{gy}' x2='{gx}' y2='{gy + labelH}' stroke='#333355' stroke-width='1'/>");
-            sb.AppendLine($"<line x1='{gx}' y1='{gy + labelH}' x2='{gx + labelW}' y2='{gy + labelH}' stroke='#333355' stroke-width='1'/>");
+            sb.AppendLine($"<line x1='{gx}' y1='{gy}' x2='{gx}' y2='{gy + plotH}' stroke='#333355' stroke-width='1'/>");
+            sb.AppendLine($"<line x1='{gx}' y1='{gy + plotH}' x2='{gx + plotW}' y2='{gy + plotH}' stroke='#333355' stroke-width='1'/>");
 
             for (double v = tMax; v >= tMin; v -= 5)
             {
-                double yPos = gy + (tMax - v) / tRange * labelH;
+                double yPos = gy + (tMax - v) / tRange * plotH;
                 sb.AppendLine($"<line x1='{gx - 3}' y1='{yPos.ToString("F1", inv)}' x2='{gx}' y2='{yPos.ToString("F1", inv)}' stroke='#888888' stroke-width='1'/>");
                 if (v == 5 || v == 0 || v == -20 || v == -40 || v == -60)
                 {
@@ -1144,15 +1133,15 @@ public class SweepAnalyzer
                 }
             }
 
-            double threshYMini = gy + (tMax - thresholdDB) / tRange * labelH;
-            sb.AppendLine($"<line x1='{gx}' y1='{threshYMini.ToString("F1", inv)}' x2='{gx + labelW}' y2='{threshYMini.ToString("F1", inv)}' stroke='#AAAA00' stroke-width='1' stroke-dasharray='3,3'/>");
+            double threshYMini = gy + (tMax - thresholdDB) / tRange * plotH;
+            sb.AppendLine($"<line x1='{gx}' y1='{threshYMini.ToString("F1", inv)}' x2='{gx + plotW}' y2='{threshYMini.ToString("F1", inv)}' stroke='#AAAA00' stroke-width='1' stroke-dasharray='3,3'/>");
 
             // The noise line is drawn only when enabled and when it falls inside the -60 to +5 dB
             // axis.
             if (r.NoiseFloorDb > tMin && r.NoiseFloorDb < tMax && opts.NoiseFloor)
             {
-                double noiseYMini = gy + (tMax - r.NoiseFloorDb) / tRange * labelH;
-                sb.AppendLine($"<line x1='{gx}' y1='{noiseYMini.ToString("F1", inv)}' x2='{gx + labelW}' y2='{noiseYMini.ToString("F1", inv)}' stroke='#FF8C00' stroke-width='1' stroke-dasharray='2,2'/>");
+                double noiseYMini = gy + (tMax - r.NoiseFloorDb) / tRange * plotH;
+                sb.AppendLine($"<line x1='{gx}' y1='{noiseYMini.ToString("F1", inv)}' x2='{gx + plotW}' y2='{noiseYMini.ToString("F1", inv)}' stroke='#FF8C00' stroke-width='1' stroke-dasharray='2,2'/>");
             }
 
             double[] msSteps = { 0.025, 0.05, 0.1, 0.125, 0.2, 0.25, 0.5, 1, 2, 2.5, 5, 10, 20, 25, 50, 100 };
@@ -1163,14 +1152,14 @@ public class SweepAnalyzer
 
             for (double t = 0; t <= windowMs + 0.001; t += msStep)
             {
-                double xPos = gx + (t / windowMs) * labelW;
-                sb.AppendLine($"<line x1='{xPos.ToString("F1", inv)}' y1='{gy + labelH}' x2='{xPos.ToString("F1", inv)}' y2='{gy + labelH + 3}' stroke='#888888' stroke-width='1'/>");
+                double xPos = gx + (t / windowMs) * plotW;
+                sb.AppendLine($"<line x1='{xPos.ToString("F1", inv)}' y1='{gy + plotH}' x2='{xPos.ToString("F1", inv)}' y2='{gy + plotH + 3}' stroke='#888888' stroke-width='1'/>");
                 string tStr = msStep >= 1.0 && t == Math.Floor(t) ? $"{(int)t}" : t.ToString("G4", inv);
-                sb.AppendLine($"<text x='{xPos.ToString("F1", inv)}' y='{gy + labelH + 12}' font-family='Consolas,Monaco,monospace' font-size='7' fill='#888888' text-anchor='middle'>{tStr}</text>");
+                sb.AppendLine($"<text x='{xPos.ToString("F1", inv)}' y='{gy + plotH + 12}' font-family='Consolas,Monaco,monospace' font-size='7' fill='#888888' text-anchor='middle'>{tStr}</text>");
             }
 
-            sb.AppendLine($"<text x='{gx + labelW / 2}' y='{gy + labelH + 22}' font-family='Consolas,Monaco,monospace' font-size='8' fill='#888888' text-anchor='middle'>ms</text>");
-            sb.AppendLine($"<text x='{x + 8}' y='{gy + labelH / 2}' font-family='Consolas,Monaco,monospace' font-size='8' fill='#888888' text-anchor='middle' transform='rotate(-90, {x + 8}, {gy + labelH / 2})'>dB</text>");
+            sb.AppendLine($"<text x='{gx + plotW / 2}' y='{gy + plotH + 22}' font-family='Consolas,Monaco,monospace' font-size='8' fill='#888888' text-anchor='middle'>ms</text>");
+            sb.AppendLine($"<text x='{x + 8}' y='{gy + plotH / 2}' font-family='Consolas,Monaco,monospace' font-size='8' fill='#888888' text-anchor='middle' transform='rotate(-90, {x + 8}, {gy + plotH / 2})'>dB</text>");
 
             // Plot ETC curves
             if (r.DutEtcDB.Length > 0 && r.RefEtcDB.Length > 0 && r.WindowSamples > 0)
@@ -1201,8 +1190,8 @@ public class SweepAnalyzer
                     if (startSample + i >= r.RefEtcDB.Length) break;
                     double val = r.RefEtcDB[startSample + i];
                     double ms = ((double)i / envSampleRate) * 1000.0;
-                    double cx = gx + (ms / windowMs) * labelW;
-                    double cy = gy + (tMax - val) / tRange * labelH;
+                    double cx = gx + (ms / windowMs) * plotW;
+                    double cy = gy + (tMax - val) / tRange * plotH;
                     if (!refFirst) refPoints.Append(' ');
                     refPoints.Append($"{cx.ToString("F1", inv)},{cy.ToString("F1", inv)}");
                     refFirst = false;
@@ -1216,8 +1205,8 @@ public class SweepAnalyzer
                     if (startSample + i >= r.DutEtcDB.Length) break;
                     double val = r.DutEtcDB[startSample + i];
                     double ms = ((double)i / envSampleRate) * 1000.0;
-                    double cx = gx + (ms / windowMs) * labelW;
-                    double cy = gy + (tMax - val) / tRange * labelH;
+                    double cx = gx + (ms / windowMs) * plotW;
+                    double cy = gy + (tMax - val) / tRange * plotH;
                     if (!dutFirst) dutPoints.Append(' ');
                     dutPoints.Append($"{cx.ToString("F1", inv)},{cy.ToString("F1", inv)}");
                     dutFirst = false;
@@ -1225,7 +1214,7 @@ public class SweepAnalyzer
                 sb.AppendLine($"<polyline clip-path='url(#{clipId})' points='{dutPoints}' fill='none' stroke='#D02090' stroke-width='1.5'/>");
             }
 
-            sb.AppendLine($"<rect x='{gx}' y='{gy}' width='{labelW}' height='{labelH}' fill='none' stroke='#555577' stroke-width='1'/>");
+            sb.AppendLine($"<rect x='{gx}' y='{gy}' width='{plotW}' height='{plotH}' fill='none' stroke='#555577' stroke-width='1'/>");
         }
 
         sb.AppendLine("</svg>");
