@@ -20,7 +20,7 @@ public class BurstAnalyzeOptions
 public class BurstAnalyzeResult
 {
     public int[] Samples { get; set; } = Array.Empty<int>();
-    public int SampleRate { get; set; } = 96000;
+    public int SampleRate { get; set; } = AudioConstants.SampleRate;
     public int[]? ReferenceSamples { get; set; }
     public double Frequency { get; set; }
     public string FreqSource { get; set; } = "FFT Detected";
@@ -60,9 +60,6 @@ public class BurstAnalyzer
         if (opts.SetNoiseFloor)
             opts.NoiseFloor = true;
 
-        // 96000 holds only until the WAV header is read below; later timings use the file's own
-        // rate.
-        int sampleRate = 96000;
         long peakAmp = AudioConstants.GetPeakAmplitude(opts.HeadroomDb);
 
         var filePath = _dirs.ResolveInputPath(opts.InputPath);
@@ -70,7 +67,7 @@ public class BurstAnalyzer
             throw new FileNotFoundException($"Stimulus file not found: {filePath}");
 
         int[] allSamples = WavFile.Read(filePath, out var wavInfo);
-        sampleRate = wavInfo.SampleRate;
+        int sampleRate = wavInfo.SampleRate;
         int originalLen = allSamples.Length;
 
         var result = new BurstAnalyzeResult
@@ -85,13 +82,13 @@ public class BurstAnalyzer
         int burstSamples = (int)(sampleRate * 0.05);
         int silenceSamples = (int)(sampleRate * 0.025);
         // Key tones start every 75 ms; at 96 kHz that is 4800 + 2400 = 7200 samples.
-        int digitAt = burstSamples + silenceSamples; // 75 ms
-        int digitSamples = (int)(sampleRate * 0.1);
+        int digitStep = burstSamples + silenceSamples; // 75 ms
+        int prnSamples = (int)(sampleRate * 0.1);
 
         // These three 1 s offsets match the generator layout: lead-in silence, gap after the key
         // tones, and the gap after the header sync.
-        int syncPos = (int)(sampleRate * 1.0);
-        int syncWin = (int)(sampleRate * 1.0);
+        int dtmfGap = (int)(sampleRate * 1.0);
+        int headerGap = (int)(sampleRate * 1.0);
         int dtmfStart = (int)(sampleRate * 1.0);
 
         // --- Decode DTMF ---
@@ -106,7 +103,7 @@ public class BurstAnalyzer
                           new[]{1,0}, new[]{1,1}, new[]{1,2},
                           new[]{2,0}, new[]{2,1}, new[]{2,2} };
 
-        double bestSixKey = 0;
+        double bestEnergy = 0;
         string dtmfDecoded = "";
         string dtmfBand = "";
 
@@ -119,7 +116,7 @@ public class BurstAnalyzer
             // digits, so a short file or an unmapped pair disqualifies it.
             for (int w = 0; w < 6; w++)
             {
-                int pos = dtmfStart + w * digitAt;
+                int pos = dtmfStart + w * digitStep;
                 if (pos + burstSamples > allSamples.Length) break;
 
                 int lIdx = 0; double lPeak = 0;
@@ -145,9 +142,9 @@ public class BurstAnalyzer
 
             // Among bands with a full six-digit code, the one with the most total tone power wins;
             // ties keep the earlier band.
-            if (sixKey.Length == 6 && totalEnergy > bestSixKey)
+            if (sixKey.Length == 6 && totalEnergy > bestEnergy)
             {
-                bestSixKey = totalEnergy;
+                bestEnergy = totalEnergy;
                 dtmfDecoded = sixKey;
                 dtmfBand = Name;
             }
@@ -177,24 +174,24 @@ public class BurstAnalyzer
 
         // --- Find PRN sync ---
         double hpCutoff = Math.Min(2000.0, result.Frequency / 2.0);
-        var prnRef = PrnSync.GenerateFiltered(digitSamples, sampleRate, hpCutoff);
+        var prnRef = PrnSync.GenerateFiltered(prnSamples, sampleRate, hpCutoff);
 
-        int burstTotalLen = 6 * digitAt;
+        int dtmfLen = 6 * digitStep;
         // The expected sync start is 1 s + 6×75 ms + 1 s = 2.45 s; the search spans ±0.5 s around
         // it and stops where a full 100 ms window still fits.
-        int sweepBegin = dtmfStart + burstTotalLen + syncPos;
-        int searchLow = Math.Max(0, sweepBegin - (int)(sampleRate * 0.5));
-        int searchHigh = Math.Min(allSamples.Length - digitSamples, sweepBegin + (int)(sampleRate * 0.5));
+        int expectedPrnStart = dtmfStart + dtmfLen + dtmfGap;
+        int searchLow = Math.Max(0, expectedPrnStart - (int)(sampleRate * 0.5));
+        int searchHigh = Math.Min(allSamples.Length - prnSamples, expectedPrnStart + (int)(sampleRate * 0.5));
 
         // Coarse scan (step 100)
         double bestCorr = 0;
-        int prnAt = sweepBegin;
+        int prnAt = expectedPrnStart;
         // Coarse pass checks every 100th offset against every 10th reference sample. Absolute
         // value allows for a polarity-inverted recording.
         for (int pos = searchLow; pos < searchHigh; pos += 100)
         {
             double c = 0;
-            for (int j = 0; j < digitSamples; j += 10)
+            for (int j = 0; j < prnSamples; j += 10)
                 c += allSamples[pos + j] * prnRef[j];
             c = Math.Abs(c);
             if (c > bestCorr) { bestCorr = c; prnAt = pos; }
@@ -208,7 +205,7 @@ public class BurstAnalyzer
         for (int pos = innerStart; pos < innerEnd; pos++)
         {
             double c = 0;
-            for (int j = 0; j < digitSamples; j += 5)
+            for (int j = 0; j < prnSamples; j += 5)
                 c += allSamples[pos + j] * prnRef[j];
             c = Math.Abs(c);
             if (c > bestCorr) { bestCorr = c; prnAt = pos; }
@@ -225,7 +222,7 @@ public class BurstAnalyzer
 
         // Sync counts as found when correlation beats 10% of that mean level times the window
         // length; with 9600 samples and mean 20 the bar is 19200.
-        bool syncFound = bestCorr > noiseFloorLevel * digitSamples * 0.1;
+        bool syncFound = bestCorr > noiseFloorLevel * prnSamples * 0.1;
         result.SyncFound = syncFound;
         result.PrnPosition = prnAt;
 
@@ -233,15 +230,15 @@ public class BurstAnalyzer
         {
             // The burst starts 1 s after the end of the 100 ms sync window, as in the generator's
             // header gap.
-            int sweepStartPos = prnAt + digitSamples + syncWin;
+            int burstStart = prnAt + prnSamples + headerGap;
             // The window is 500 samples of lead-in plus WindowPeriods periods. At 96 kHz, 16
             // periods of 1000 Hz give 500 + 1536 = 2036 samples.
             int extractWindow = 500 + (int)Math.Round((double)sampleRate * opts.WindowPeriods / result.Frequency);
 
-            result.BurstStartSample = sweepStartPos;
+            result.BurstStartSample = burstStart;
 
             // Extract relative to burst start
-            int extractStart = sweepStartPos - 500;
+            int extractStart = burstStart - 500;
             extractStart = Math.Max(0, extractStart);
             // Near the end of the file the window is pulled back so it ends at the last sample;
             // the burst then no longer sits at offset 500.
@@ -273,7 +270,7 @@ public class BurstAnalyzer
         {
             // The file is read again because allSamples may already be cut to the analysis window,
             // while the floor uses the whole recording.
-            var origSamples = WavFile.Read(filePath, out var origInfo);
+            var origSamples = WavFile.Read(filePath, out _);
             double maxAbs = 0;
             for (int i = 0; i < origSamples.Length; i++)
             {
@@ -318,12 +315,12 @@ public class BurstAnalyzer
             int totalLen = allSamples.Length;
             var refSamples = new int[totalLen];
 
-            double omega = 2.0 * Math.PI;
+            double twoPi = 2.0 * Math.PI;
             int burstPos = 500;
             for (int i = 0; i < periodSamples && burstPos + i < totalLen; i++)
             {
                 double window = AudioConstants.BlackmanWindow(i, periodSamples);
-                double tone = Math.Sin(omega * result.Frequency * i / sampleRate);
+                double tone = Math.Sin(twoPi * result.Frequency * i / sampleRate);
                 refSamples[burstPos + i] = (int)Math.Round(window * tone * peakAmp);
             }
 

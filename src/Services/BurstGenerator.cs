@@ -50,14 +50,14 @@ public class BurstGenerator
 
     public BurstGenerateResult Generate(BurstGenerateOptions opts)
     {
-        int sampleRate = 96000;
+        int sampleRate = AudioConstants.SampleRate;
         long peakAmp = AudioConstants.GetPeakAmplitude(opts.HeadroomDb);
 
         double testFreq = opts.Frequency;
         double twoPi = 2.0 * Math.PI;
         // Four periods of the test tone; at 1000 Hz that is 384 samples. It is reported only,
         // since the body length comes from GenerateCleanBurst.
-        int periodSamples = (int)Math.Round((double)sampleRate * 4.0 / testFreq);
+        int periodSamples = (int)Math.Round(sampleRate * 4.0 / testFreq);
 
         // --- Build DTMF header ---
         int dtmfStart = (int)(sampleRate * 1.0);
@@ -89,8 +89,7 @@ public class BurstGenerator
         int tailLen = 0;
         if (hasDistortion)
         {
-            var result = BurstDSP.ApplyDistortion(cleanBody, testFreq, sampleRate, opts.Modes!, out tailLen);
-            burstTone = result;
+            burstTone = BurstDSP.ApplyDistortion(cleanBody, testFreq, sampleRate, opts.Modes!, out tailLen);
         }
         else
         {
@@ -116,7 +115,7 @@ public class BurstGenerator
         var samples = new int[totalLen];
 
         // --- DTMF header ---
-        double dtmfPeakRate = peakAmp * 0.25;
+        double dtmfPeak = peakAmp * 0.25;
         for (int w = 0; w < digits.Length; w++)
         {
             var (f1, f2) = DtmfCodec.GetFrequenciesForDigit(digits[w] - '0', band);
@@ -127,7 +126,7 @@ public class BurstGenerator
                 // A Hann window over each 50 ms tone avoids clicks that would spread energy into
                 // other key frequencies.
                 double tone = 0.5 * (1.0 - Math.Cos(twoPi * i / (burstDur - 1)))
-                            * dtmfPeakRate * (Math.Sin(twoPi * f1 * t) + Math.Sin(twoPi * f2 * t));
+                            * dtmfPeak * (Math.Sin(twoPi * f1 * t) + Math.Sin(twoPi * f2 * t));
                 samples[pos + i] = (int)Math.Round(tone);
             }
         }

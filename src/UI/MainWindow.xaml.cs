@@ -213,7 +213,7 @@ public partial class MainWindow : Window
     {
         switch (MainTabs.SelectedIndex)
         {
-            case 0: // Layout A — Generate
+            case 0: // Generate
             {
                 if (GenModeSweep.IsChecked == true)
                 {

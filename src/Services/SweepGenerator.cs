@@ -43,7 +43,7 @@ public class SweepGenerator
     /// </summary>
     public SweepGenerateResult Generate(SweepGenerateOptions opts)
     {
-        const int SR = 96000;
+        const int SR = AudioConstants.SampleRate;
         
         long peakAmp = AudioConstants.GetPeakAmplitude(opts.HeadroomDb);
 
@@ -80,8 +80,8 @@ public class SweepGenerator
         int dtmfSymbolSamples = (int)(SR * 0.05);
         int dtmfGapSamples = (int)(SR * 0.025);
         int dtmfTotalPerDigit = dtmfSymbolSamples + dtmfGapSamples;
-        string dtmfStart = DtmfCodec.EncodeSweep(opts.SweepStart, opts.SweepEnd, opts.SweepOct, intervalMs);
-        int dtmfTotalSamples = dtmfStart.Length * dtmfTotalPerDigit;
+        string dtmfDigits = DtmfCodec.EncodeSweep(opts.SweepStart, opts.SweepEnd, opts.SweepOct, intervalMs);
+        int dtmfTotalSamples = dtmfDigits.Length * dtmfTotalPerDigit;
 
         int endToneSamples = (int)(SR * 1.0);
         int prnSamples = (int)(SR * 0.1);
@@ -104,26 +104,24 @@ public class SweepGenerator
         int endSilence = (int)(SR * 0.5);
 
         int startTonePos = startToneSamples;
-        // The name is misleading: this is where the start sync begins, after the coded digits and
-        // the end-tone gap.
-        int dtmfPos = startTonePos + dtmfTotalSamples + endToneSamples;
+        // This is where the start sync begins, after the coded digits and the end-tone gap.
+        int startPrnPos = startTonePos + dtmfTotalSamples + endToneSamples;
         // This is the origin of the first burst slot, after the sync and a 1 s base gap.
-        int startPrnPos = dtmfPos + prnSamples + baseGapSamples;
-        // This is the start of the end sync, not of the bursts. It comes after every burst slot
-        // plus 2 s of quiet.
-        int burstStart = startPrnPos + totalBurstSamples + quietPeriodSamples + preEndPrnGapSamples;
-        int totalSamples = burstStart + prnSamples + endSilence;
+        int firstBurstPos = startPrnPos + prnSamples + baseGapSamples;
+        // This is the start of the end sync. It comes after every burst slot plus 2 s of quiet.
+        int endPrnPos = firstBurstPos + totalBurstSamples + quietPeriodSamples + preEndPrnGapSamples;
+        int totalSamples = endPrnPos + prnSamples + endSilence;
         // This is the distance in samples between the start sync and the end sync. It is logged as
         // the span between the two sync signals.
-        int actualSpacing = burstStart - dtmfPos;
+        int actualSpacing = endPrnPos - startPrnPos;
         int[] signal = new int[totalSamples];
 
         // Generate DTMF start burst in high band
         double startBurstPeak = peakAmp * 0.25;
 
-        for (int d = 0; d < dtmfStart.Length; d++)
+        for (int d = 0; d < dtmfDigits.Length; d++)
         {
-            var freqs = DtmfCodec.GetFrequenciesForDigit((int)char.GetNumericValue(dtmfStart[d]), startBand);
+            var freqs = DtmfCodec.GetFrequenciesForDigit((int)char.GetNumericValue(dtmfDigits[d]), startBand);
             int digitPos = startTonePos + d * dtmfTotalPerDigit;
 
             for (int n = 0; n < dtmfSymbolSamples; n++)
@@ -142,7 +140,7 @@ public class SweepGenerator
         }
 
         // Generate start PRN with high-pass filter
-        int prnWindowSamples = (int)(SR * 0.01);
+        int prnRampSamples = (int)(SR * 0.01);
         double prnPeak = peakAmp * 0.5;
 
         for (int n = 0; n < prnSamples; n++)
@@ -150,14 +148,14 @@ public class SweepGenerator
             double window = 1.0;
             // The first and last 10 ms get raised-cosine fades, so the sync starts and ends
             // without a step.
-            if (n < prnWindowSamples)
-                window = 0.5 * (1.0 - Math.Cos(Math.PI * n / prnWindowSamples));
-            else if (n >= prnSamples - prnWindowSamples)
+            if (n < prnRampSamples)
+                window = 0.5 * (1.0 - Math.Cos(Math.PI * n / prnRampSamples));
+            else if (n >= prnSamples - prnRampSamples)
             {
-                int p = n - (prnSamples - prnWindowSamples);
-                window = 0.5 * (1.0 + Math.Cos(Math.PI * p / prnWindowSamples));
+                int p = n - (prnSamples - prnRampSamples);
+                window = 0.5 * (1.0 + Math.Cos(Math.PI * p / prnRampSamples));
             }
-            signal[dtmfPos + n] = (int)Math.Round(startPrnSignal[n] * prnPeak * window);
+            signal[startPrnPos + n] = (int)Math.Round(startPrnSignal[n] * prnPeak * window);
         }
 
         // Generate bursts with or without distortion
@@ -166,7 +164,7 @@ public class SweepGenerator
             double f = frequencies[fi];
             // Bursts start 500 samples into their slot. A burst longer than the remaining slot is
             // overwritten by the next burst's writes.
-            int burstPos = startPrnPos + fi * intervalSamples + 500;
+            int burstPos = firstBurstPos + fi * intervalSamples + 500;
 
             if (useDistortion)
             {
@@ -174,7 +172,7 @@ public class SweepGenerator
                 var cleanBurst = BurstDSP.GenerateCleanBurst(f, SR);
                 // The distortion output is normalized back to a peak of 1. Its tail count is not
                 // used here, so a long tail can reach into the next slot.
-                var distortedBurst = BurstDSP.ApplyDistortion(cleanBurst, f, SR, opts.Modes!, out int tail);
+                var distortedBurst = BurstDSP.ApplyDistortion(cleanBurst, f, SR, opts.Modes!, out _);
                 
                 BurstDSP.WriteBurst(signal, burstPos, distortedBurst, peakAmp);
             }
@@ -189,16 +187,16 @@ public class SweepGenerator
         for (int n = 0; n < prnSamples; n++)
         {
             double window = 1.0;
-            if (n < prnWindowSamples)
-                window = 0.5 * (1.0 - Math.Cos(Math.PI * n / prnWindowSamples));
-            else if (n >= prnSamples - prnWindowSamples)
+            if (n < prnRampSamples)
+                window = 0.5 * (1.0 - Math.Cos(Math.PI * n / prnRampSamples));
+            else if (n >= prnSamples - prnRampSamples)
             {
-                int p = n - (prnSamples - prnWindowSamples);
-                window = 0.5 * (1.0 + Math.Cos(Math.PI * p / prnWindowSamples));
+                int p = n - (prnSamples - prnRampSamples);
+                window = 0.5 * (1.0 + Math.Cos(Math.PI * p / prnRampSamples));
             }
             // The end sync reuses the same filtered sequence as the start, so both can be found
             // with one reference.
-            signal[burstStart + n] = (int)Math.Round(startPrnSignal[n] * prnPeak * window);
+            signal[endPrnPos + n] = (int)Math.Round(startPrnSignal[n] * prnPeak * window);
         }
 
         // Add noise if requested
@@ -220,9 +218,9 @@ public class SweepGenerator
 
         double totalMs = (double)totalSamples / SR * 1000.0;
         double dtmfMs = (double)startTonePos / SR * 1000.0;
-        double startPrnMs = (double)dtmfPos / SR * 1000.0;
-        double burstStartMs = (double)burstStart / SR * 1000.0;
-        double firstBurstMs = (double)startPrnPos / SR * 1000.0;
+        double startPrnMs = (double)startPrnPos / SR * 1000.0;
+        double endPrnMs = (double)endPrnPos / SR * 1000.0;
+        double firstBurstMs = (double)firstBurstPos / SR * 1000.0;
 
         _log.Info("");
         _log.Info("Tone Burst Sweep WAV Generated");
@@ -232,9 +230,9 @@ public class SweepGenerator
         _log.Info($"  Octave Stepping  : 1/{opts.SweepOct} octave");
         _log.Info($"  Number of Bursts : {frequencies.Count}");
         _log.Info($"  Burst Interval   : {intervalMs:F2} ms");
-        _log.Info($"  DTMF Encoding    : '{dtmfStart}' [{startBand.Name} band] at {dtmfMs:F0}ms");
+        _log.Info($"  DTMF Encoding    : '{dtmfDigits}' [{startBand.Name} band] at {dtmfMs:F0}ms");
         _log.Info($"  PRN HP Cutoff    : {prnFreq:F0} Hz (2-pole Butterworth)");
-        _log.Info($"  Sync Signals     : Start PRN at {startPrnMs:F0}ms, End PRN at {burstStartMs:F0}ms");
+        _log.Info($"  Sync Signals     : Start PRN at {startPrnMs:F0}ms, End PRN at {endPrnMs:F0}ms");
         _log.Info($"  PRN-to-PRN Span  : {actualSpacing} samples ({(double)actualSpacing / SR * 1000.0:F1} ms)");
         _log.Info($"  Bursts Start At  : {firstBurstMs:F1} ms");
         _log.Info($"  Sample Rate      : {SR} Hz");
