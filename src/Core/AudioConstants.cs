@@ -29,8 +29,7 @@ public static class AudioConstants
     }
 
     /// <summary>
-    /// Blackman window coefficients. The same values are repeated inline in BurstDSP, so any change
-    /// must be made in both places.
+    /// Blackman window coefficients.
     /// </summary>
     public const double A0 = 0.4265907136715391;
     public const double A1 = 0.4965606190885641;

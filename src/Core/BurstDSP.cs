@@ -43,16 +43,13 @@ public static class BurstDSP
         double denom = Math.Max(burstSamples - 1, 1);
 
         double twoPi = 2.0 * Math.PI;
-        double A0 = 0.4265907136715391;
-        double A1 = 0.4965606190885641;
-        double A2 = 0.07684866723989682;
 
         double[] burst = new double[burstSamples];
         for (int n = 0; n < burstSamples; n++)
         {
             // The window spans the whole burst length, so it reaches zero at both ends.
             double theta = twoPi * n / denom;
-            double window = A0 - A1 * Math.Cos(theta) + A2 * Math.Cos(2 * theta);
+            double window = AudioConstants.A0 - AudioConstants.A1 * Math.Cos(theta) + AudioConstants.A2 * Math.Cos(2 * theta);
             double sine = Math.Sin(twoPi * freq * n / sr);
             burst[n] = window * sine;
         }
@@ -103,17 +100,17 @@ public static class BurstDSP
             double fHz = burstFreq * m.FreqRatio;
             double w0 = twoPi * fHz / sr;
             // The gain is divided by 40, not 20. The peaking filter splits the gain across its
-            // zeros and poles, so A is the square root of the linear gain.
-            double Amp = Math.Pow(10, m.GainDb / 40.0);
+            // zeros and poles, so amp is the square root of the linear gain.
+            double amp = Math.Pow(10, m.GainDb / 40.0);
             double alpha = Math.Sin(w0) / (2.0 * m.Q);
 
             // 2nd-order peaking EQ (Audio EQ Cookbook)
-            double c0 = 1.0 + alpha / Amp;
-            double b0 = (1.0 + alpha * Amp) / c0;
+            double c0 = 1.0 + alpha / amp;
+            double b0 = (1.0 + alpha * amp) / c0;
             double b1 = (-2.0 * Math.Cos(w0)) / c0;
-            double b2 = (1.0 - alpha * Amp) / c0;
+            double b2 = (1.0 - alpha * amp) / c0;
             double a1 = (-2.0 * Math.Cos(w0)) / c0;
-            double a2 = (1.0 - alpha / Amp) / c0;
+            double a2 = (1.0 - alpha / amp) / c0;
 
             var filtered = new double[totalOutLen];
 
@@ -141,9 +138,9 @@ public static class BurstDSP
             for (int n = 0; n < halfBurst; n++)
             {
                 double theta = twoPi * n / denom;
-                double blackmanWindow = 0.4265907136715391
-                    - 0.4965606190885641 * Math.Cos(theta)
-                    + 0.07684866723989682 * Math.Cos(2.0 * theta);
+                double blackmanWindow = AudioConstants.A0
+                    - AudioConstants.A1 * Math.Cos(theta)
+                    + AudioConstants.A2 * Math.Cos(2.0 * theta);
                 affected[n] *= blackmanWindow;
             }
 

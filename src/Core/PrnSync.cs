@@ -190,7 +190,7 @@ public static class PrnSync
         int refineEnd = Math.Min(searchWindow, coarseIndex + 10);
 
         int refinedIndex = DSPHelper.RefinePRNSubSample(samples, prn, refineStart, refineEnd, 2,
-            out double maxCorr, out double maxCorrCos, out double maxCorrSin, out double sinTime, out double cosTime);
+            out double maxCorr, out _, out _, out _, out _);
 
         double expectedCorr = DSPHelper.ExpectedCorrelation(prn, 2, peakAmplitude);
         if (maxCorr / expectedCorr > 0.1)

@@ -94,20 +94,20 @@ public static class WavFile
         long remaining = Math.Max(0L, stream.Length - stream.Position);
         // Sizes are capped to the bytes remaining so a header claiming more data cannot read past
         // the end of the file.
-        return (int)Math.Min(Math.Min((long)size, remaining), int.MaxValue);
+        return (int)Math.Min(Math.Min(size, remaining), int.MaxValue);
     }
 
-    public static void Write(string path, int[] samples, int sampleRate = 96000)
+    public static void Write(string path, int[] samples, int sampleRate = AudioConstants.SampleRate)
     {
-        int bitsPerSample = 24;
-        int byteRate = sampleRate * 3;
-        int blockAlign = 3;
-        int dataSize = samples.Length * 3;
+        int bitsPerSample = AudioConstants.BitsPerSample;
+        int byteRate = sampleRate * AudioConstants.BytesPerSample;
+        int blockAlign = AudioConstants.BytesPerSample;
+        int dataSize = samples.Length * AudioConstants.BytesPerSample;
 
         byte[] data = new byte[dataSize];
         for (int i = 0; i < samples.Length; i++)
         {
-            int pos = i * 3;
+            int pos = i * AudioConstants.BytesPerSample;
             int val = samples[i];
             // Only the low 24 bits are written, so values outside ±8388607 wrap around instead of
             // clipping.

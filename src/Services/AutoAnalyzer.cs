@@ -197,7 +197,7 @@ public class AutoAnalyzer
     private static double Goertzel(int[] samples, int start, int length, double freq, int sampleRate)
     {
         // The bin index is not rounded. At 96 kHz with 4800 samples, 697 Hz gives k = 34.85.
-        double k = (double)length * freq / sampleRate;
+        double k = length * freq / sampleRate;
         double omega = 2.0 * Math.PI * k / length;
         double coeff = 2.0 * Math.Cos(omega);
         double s0 = 0, s1 = 0, s2;
