@@ -167,7 +167,7 @@ public static class BurstDSP
                 }
             }
 
-            // 3. Apply time delay (cycles -> samples), accumulate into output
+            // Apply time delay (cycles -> samples), accumulate into output
             int delaySamples = (int)(m.DelayCyc * cycleLen);
             // A delay as long as the whole buffer or longer falls back to no delay, not to
             // silence.

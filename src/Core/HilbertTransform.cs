@@ -70,7 +70,7 @@ public static class HilbertTransform
             validCoeffs++;
         }
 
-        var quadrature = new double[n];
+        var magnitude = new double[n];
         double globalPeakLinear = 0.0;
 
         for (int t = 0; t < n; t++)
@@ -88,11 +88,11 @@ public static class HilbertTransform
             double inPhase = samples[t] - mean;
             // The envelope is the magnitude of the analytic signal: the in-phase sample combined
             // with its Hilbert quadrature.
-            quadrature[t] = Math.Sqrt(inPhase * inPhase + q * q);
+            magnitude[t] = Math.Sqrt(inPhase * inPhase + q * q);
 
-            if (quadrature[t] > globalPeakLinear)
+            if (magnitude[t] > globalPeakLinear)
             {
-                globalPeakLinear = quadrature[t];
+                globalPeakLinear = magnitude[t];
                 peakIndex = t;
             }
         }
@@ -116,13 +116,13 @@ public static class HilbertTransform
         // below adds up every pair of samples above threshold anywhere in the signal.
         for (int i = peakIndex; i >= 0; i--)
         {
-            if (quadrature[i] < thresholdValue) break;
+            if (magnitude[i] < thresholdValue) break;
             areaStartIndex = i;
         }
 
         for (int i = peakIndex; i < n; i++)
         {
-            if (quadrature[i] < thresholdValue) break;
+            if (magnitude[i] < thresholdValue) break;
             areaEndIndex = i;
         }
 
@@ -131,10 +131,10 @@ public static class HilbertTransform
 
         for (int i = 0; i < n - 1; i++)
         {
-            if (quadrature[i] >= thresholdValue && quadrature[i + 1] >= thresholdValue)
+            if (magnitude[i] >= thresholdValue && magnitude[i + 1] >= thresholdValue)
             {
-                double val1 = (quadrature[i] / globalPeakLinear) * 1000.0;     // Linear ratio scaled by 1000
-                double val2 = (quadrature[i + 1] / globalPeakLinear) * 1000.0;
+                double val1 = (magnitude[i] / globalPeakLinear) * 1000.0;     // Linear ratio scaled by 1000
+                double val2 = (magnitude[i + 1] / globalPeakLinear) * 1000.0;
 
                 // Each trapezoid uses the normalized level times 1000, multiplied by the step in
                 // ms. A flat full-scale span of 1 ms therefore adds 1000.
@@ -145,9 +145,9 @@ public static class HilbertTransform
         // Save log10 envelope for visualization graphs
         for (int i = 0; i < n; i++)
         {
-            if (quadrature[i] > 0.0 && globalPeakLinear > 0.0)
+            if (magnitude[i] > 0.0 && globalPeakLinear > 0.0)
             {
-                envelope[i] = 20.0 * Math.Log10(quadrature[i] / globalPeakLinear);
+                envelope[i] = 20.0 * Math.Log10(magnitude[i] / globalPeakLinear);
                 // dB values are floored at -60 for plotting, and silent samples are set to -60 as
                 // well.
                 if (envelope[i] < -60.0)
