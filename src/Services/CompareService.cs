@@ -108,15 +108,15 @@ public class CompareService
             // Compare the DTMF digits to ensure same parameters
             if (resultA.DtmfDigits != resultB.DtmfDigits)
             {
-                // For the error message only, the digits are read as a 5-digit start frequency, a
-                // 2-digit octave fraction and a 4-digit interval. Any field that does not fit the
-                // string's length prints as "?".
-                var aStart = resultA.DtmfDigits.Length >= 5 ? resultA.DtmfDigits.Substring(0, 5) : "?";
-                var bStart = resultB.DtmfDigits.Length >= 5 ? resultB.DtmfDigits.Substring(0, 5) : "?";
-                var aOct = resultA.DtmfDigits.Length >= 7 ? resultA.DtmfDigits.Substring(5, 2) : "?";
-                var bOct = resultB.DtmfDigits.Length >= 7 ? resultB.DtmfDigits.Substring(5, 2) : "?";
-                var aInterval = resultA.DtmfDigits.Length >= 11 ? resultA.DtmfDigits.Substring(7, 4) : "?";
-                var bInterval = resultB.DtmfDigits.Length >= 11 ? resultB.DtmfDigits.Substring(7, 4) : "?";
+                // For the error message only, the digits after the leading '2' are read as a 5-digit
+                // start frequency, a 5-digit end, a 2-digit octave fraction and a 4-digit interval.
+                // Any field that does not fit the string's length prints as "?".
+                var aStart = resultA.DtmfDigits.Length >= 6 ? resultA.DtmfDigits.Substring(1, 5) : "?";
+                var bStart = resultB.DtmfDigits.Length >= 6 ? resultB.DtmfDigits.Substring(1, 5) : "?";
+                var aOct = resultA.DtmfDigits.Length >= 13 ? resultA.DtmfDigits.Substring(11, 2) : "?";
+                var bOct = resultB.DtmfDigits.Length >= 13 ? resultB.DtmfDigits.Substring(11, 2) : "?";
+                var aInterval = resultA.DtmfDigits.Length >= 17 ? resultA.DtmfDigits.Substring(13, 4) : "?";
+                var bInterval = resultB.DtmfDigits.Length >= 17 ? resultB.DtmfDigits.Substring(13, 4) : "?";
                 
                 _log.Error("DTMF parameters do not match between files!");
                 _log.Error($"  File A: Start={aStart}Hz, Oct=1/{aOct}, Interval={aInterval}ms");

@@ -256,6 +256,18 @@ public class CommandLineTests
     }
 
     [Fact]
+    public void Compare_SweepsWithOtherSettings_LogsEachFilesSettings()
+    {
+        var wav = GenerateSweep();
+        Assert.Equal(0, Run("-gensweep", "-sweepstart", "500", "-sweepend", "1000", "-sweepoct", "2").Code);
+
+        var (_, output) = Run("-compare", wav, GenPath("toneburst_sweep_500Hz-1000Hz_1-2oct.wav"));
+
+        Assert.Contains("File A: Start=01000Hz, Oct=1/03, Interval=0250ms", output);
+        Assert.Contains("File B: Start=00500Hz, Oct=1/02, Interval=0250ms", output);
+    }
+
+    [Fact]
     public void Compare_BurstWithSweep_LogsErrorAndWritesNothing()
     {
         var burst = GenerateBurst();
