@@ -40,7 +40,6 @@ public static class BurstDSP
         // The length covers four periods. At 96 kHz, 1 kHz gives 384 samples and 20 kHz gives
         // about 19 samples.
         int burstSamples = (int)Math.Round(sr * 4.0 / freq);
-        double denom = Math.Max(burstSamples - 1, 1);
 
         double twoPi = 2.0 * Math.PI;
 
@@ -48,8 +47,7 @@ public static class BurstDSP
         for (int n = 0; n < burstSamples; n++)
         {
             // The window spans the whole burst length, so it reaches zero at both ends.
-            double theta = twoPi * n / denom;
-            double window = AudioConstants.A0 - AudioConstants.A1 * Math.Cos(theta) + AudioConstants.A2 * Math.Cos(2 * theta);
+            double window = AudioConstants.BlackmanWindow(n, burstSamples);
             double sine = Math.Sin(twoPi * freq * n / sr);
             burst[n] = window * sine;
         }
@@ -133,16 +131,9 @@ public static class BurstDSP
             // The distortion has a build-up before it hits max strength
             int windowSamples = m.WindowCyc > 0 ? (int)(m.WindowCyc * cycleLen) : 0;
             // Blackman envelope over the first half of the burst
-            double denom = Math.Max(burstLen - 1, 1);
             // First half: burst window
             for (int n = 0; n < halfBurst; n++)
-            {
-                double theta = twoPi * n / denom;
-                double blackmanWindow = AudioConstants.A0
-                    - AudioConstants.A1 * Math.Cos(theta)
-                    + AudioConstants.A2 * Math.Cos(2.0 * theta);
-                affected[n] *= blackmanWindow;
-            }
+                affected[n] *= AudioConstants.BlackmanWindow(n, burstLen);
 
             // Second half: start from peak (already built up), cosine decay during window
             if (windowSamples > 0)

@@ -548,13 +548,11 @@ public class SweepAnalyzer
             // The reference tone starts 500 samples in, which matches the lead-in reserved in the
             // span length above.
             int refStart = 500;
-            double refDenom = Math.Max(sineSamples - 1, 1);
             for (int i = 0; i < sineSamples && refStart + i < analysisSamples; i++)
             {
-                double t = tau * i / refDenom;
                 // A three-term cosine window shapes the reference tone so that its envelope rises
                 // and falls smoothly over sineSamples.
-                double w = AudioConstants.A0 - AudioConstants.A1 * Math.Cos(t) + AudioConstants.A2 * Math.Cos(2.0 * t);
+                double w = AudioConstants.BlackmanWindow(i, sineSamples);
                 refSignal[refStart + i] = (int)Math.Round(
                     w * Math.Sin(tau * freq * i / sr) * peakAmp);
             }
